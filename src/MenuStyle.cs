@@ -47,7 +47,7 @@ namespace EldaBex
             return cm;
         }
 
-        public static ToolStripMenuItem Item(string text, Keys shortcut, EventHandler onClick)
+        public static ToolStripMenuItem Item(string text, Keys shortcut, EventHandler onClick = null)
         {
             var item = new ToolStripMenuItem(text);
             item.ForeColor = Palette.Current.Fg;

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using Xunit;
 
+// Mono's WinForms is not safe for forms on several threads at once, so test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EldaBex.Tests
 {
     // The data layer under every job that remembers something: settings, bookshelf, bookmarks, statistics, study.

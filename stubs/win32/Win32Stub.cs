@@ -1,0 +1,59 @@
+// Stand-in for the user32 work that needs Mono's WinForms: messages and PrintWindow. win32.c calls these
+// through Mono's embedding API; it loads this assembly from its own folder under this name.
+using System;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+
+namespace Win32Stub
+{
+    static class Calls
+    {
+        static readonly Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
+        static readonly Type msgType = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
+        static readonly FieldInfo vscroll = typeof(TextBoxBase).GetField("vscroll", BindingFlags.Instance | BindingFlags.NonPublic);
+
+        // Mono's own message functions, so whatever its WinForms understands still arrives.
+        static object Xplat(string name, IntPtr h, int msg, IntPtr w, IntPtr l)
+        {
+            MethodInfo m = xplat.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic, null,
+                new[] { typeof(IntPtr), msgType, typeof(IntPtr), typeof(IntPtr) }, null);
+            return m.Invoke(null, new object[] { h, Enum.ToObject(msgType, msg), w, l });
+        }
+
+        static IntPtr Send(IntPtr h, int msg, IntPtr w, IntPtr l)
+        {
+            var box = Control.FromHandle(h) as TextBoxBase;
+            // Mono's text box has no EM_LINESCROLL.
+            if (msg == 0xB6 && box != null) { LineScroll(box, (int)l); return (IntPtr)1; }
+            return (IntPtr)Xplat("SendMessage", h, msg, w, l);
+        }
+
+        static bool Post(IntPtr h, int msg, IntPtr w, IntPtr l)
+        {
+            return (bool)Xplat("PostMessage", h, msg, w, l);
+        }
+
+        // vscroll holds the offset in pixels. Like Windows, it stops at the first line and where the end of
+        // the text reaches the bottom.
+        static void LineScroll(TextBoxBase box, int lines)
+        {
+            var sb = (ScrollBar)vscroll.GetValue(box);
+            int off = sb.Value, last = box.GetLineFromCharIndex(box.TextLength);
+            Func<int, int> top = n => box.GetPositionFromCharIndex(box.GetFirstCharIndexFromLine(n)).Y + off;
+            int lo = 0, hi = last;
+            while (lo < hi) { int mid = (lo + hi + 1) / 2; if (top(mid) <= off) lo = mid; else hi = mid - 1; }
+            int y = top(Math.Max(0, Math.Min(last, lo + lines)));
+            sb.Value = Math.Max(sb.Minimum, Math.Min(y, sb.Maximum - sb.LargeChange + 1));
+        }
+
+        // The window's pixels as the screen shows them; PrintWindow callers show the window first.
+        static bool Print(IntPtr h, IntPtr hdc)
+        {
+            Control c = Control.FromHandle(h);
+            Rectangle r = c.Parent == null ? c.Bounds : c.RectangleToScreen(c.ClientRectangle);
+            using (Graphics g = Graphics.FromHdc(hdc)) g.CopyFromScreen(r.Location, Point.Empty, r.Size);
+            return true;
+        }
+    }
+}
