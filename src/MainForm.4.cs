@@ -165,17 +165,17 @@ namespace EldaBex
                     // The work is posted to the UI thread and the hook returns at once, because a
                     // low-level hook must return quickly. Returning 1 swallows the event, so the
                     // window underneath never receives it.
-                    BeginInvoke(new Action(() => DetachAndWheel(p, d)));
+                    BeginInvoke(new Action(() => ScrollByWheel(d)));
                     return (IntPtr)1;
                 }
                 if (msg == Native.WM_RBUTTONDOWN)
                 {
-                    BeginInvoke(new Action(() => ShowContextMenuAt(p)));
+                    BeginInvoke(new Action(() => ShowReaderMenu(p)));
                     return (IntPtr)1;
                 }
                 if (msg == Native.WM_LBUTTONDOWN)
                 {
-                    BeginInvoke(new Action(BeginHookDrag));
+                    BeginInvoke(new Action(jumpTimer_Tick));
                     return (IntPtr)1;
                 }
                 // 左键抬起也吞掉

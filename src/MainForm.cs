@@ -21,7 +21,7 @@ namespace EldaBex
         internal CardPanel welcomeCard;
         internal Label lblBook, lblChapterTop, lblStatusLeft, lblStatusRight;
         internal Label welcomeTitle, welcomeDot; internal Panel welcomeLine;
-        internal List<Label> welcomeMuted;
+        internal List<Label> welcomeMuted = new List<Label>();
         internal PillButton btnDir, btnSearch, btnBm, btnStats, btnWeb, btnHide, btnMore, btnMin, btnClose;
         internal PillButton btnMode, btnHome, btnShelf;
         PillButton anchorButton; Timer anchorTimer; int anchorIndex;
@@ -44,7 +44,7 @@ namespace EldaBex
         internal int sideMode = -1; // -1 none, 0 chapters, 1 bookmarks, 2 search
 
         // book state
-        internal string bookPath; internal string bookText; internal List<TextSegment> segments;
+        internal string bookPath; internal string bookText; internal List<TextSegment> segments = new List<TextSegment>();
         internal bool pagedView;
         internal int viewStart, viewEnd, viewSegment;
         internal string viewText;
@@ -96,7 +96,7 @@ namespace EldaBex
         bool captureProtectWarned;
         int smoothRemaining;
         Timer smoothTimer;
-        Font fChapter, fSmall;
+        Font fChapter = new Font("微软雅黑", 10.5f), fSmall = new Font("微软雅黑", 8.5f);
         Timer searchTimer;
         internal PillButton btnContinueHere;
 

@@ -276,7 +276,7 @@ namespace EldaBex
                 // detect the encoding from the bytes alone.
                 Encoding gbk = Encoding.GetEncoding(936);
                 File.WriteAllBytes(gbkFile, gbk.GetBytes("第一章 测试\r\n你好，世界。"));
-                Encoding e1; bool bom1;
+                Encoding e1; string bom1;
                 string gbkTxt = TextTools.ReadText(gbkFile, null, out e1, out bom1);
                 // Both 936 and 54936 (GB18030, a superset of GBK) are accepted, because either
                 // decodes this text correctly.
@@ -357,7 +357,7 @@ namespace EldaBex
                 {
                     DateTime t0 = DateTime.Now;
                     Encoding enc;
-                    bool bom;
+                    string bom;
                     string bodyX = TextTools.ReadText(args[2], null, out enc, out bom);
                     List<Chapter> chsX = TextTools.ParseChapters(bodyX);
                     int wX = TextTools.CountWords(bodyX, 0, bodyX.Length);
