@@ -10,11 +10,7 @@ namespace EldaBex.Tests
     // The data layer under every job that remembers something: settings, bookshelf, bookmarks, statistics, study.
     public class DataTests
     {
-        public DataTests()
-        {
-            Paths.Init();
-            Paths.DataDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "EldaBexTests-data")).FullName;
-        }
+        public DataTests() { TestApp.FreshData(); }
 
         [Fact]
         public void Store_EachFileRoundTripsThroughDataDir_AndDamagedFileLoadsDefaults()
