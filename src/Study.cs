@@ -167,7 +167,8 @@ namespace EldaBex
                 // Falls back to UTF-8 when detection fails; the whole file is decoded at once from
                 // the raw bytes.
                 if (!TextTools.TryDetectEncoding(raw, out enc)) enc = Encoding.UTF8;
-                string text = enc.GetString(raw);
+                // GetString keeps a byte-order mark, which would stick to the first word.
+                string text = enc.GetString(raw).TrimStart('\uFEFF');
                 return new StudyBank
                 {
                     Name = Path.GetFileNameWithoutExtension(path),
