@@ -231,7 +231,7 @@ namespace EldaBex
                 {
                     try { System.IO.File.WriteAllText(outPath + ".err", ex.ToString()); } catch { }
                 }
-                f.Close();
+                f.ExitApp();
             };
             f.Shown += delegate { prep.Start(); t.Start(); };
             System.Windows.Forms.Application.Run(f);
@@ -284,7 +284,7 @@ namespace EldaBex
                 {
                     try { System.IO.File.WriteAllText(outPath + ".err", ex.ToString()); } catch { }
                 }
-                f.Close();
+                f.ExitApp();
             };
             f.Shown += delegate {
                 prep2.Start();
@@ -389,7 +389,7 @@ namespace EldaBex
             MainForm f = new MainForm(null);
             var t = new System.Windows.Forms.Timer();
             t.Interval = 2500;
-            t.Tick += delegate { t.Stop(); f.Close(); };
+            t.Tick += delegate { t.Stop(); f.ExitApp(); };
             f.Shown += delegate
             {
                 f.ShowStudy();
@@ -431,7 +431,7 @@ namespace EldaBex
                     try { System.IO.File.WriteAllText(outPath + ".err", ex.ToString()); } catch { }
                 }
                 try { overlay.Close(); } catch { }
-                f.Close();
+                f.ExitApp();
             };
             f.Shown += delegate
             {
@@ -482,7 +482,6 @@ namespace EldaBex
                 }
                 catch (Exception ex) { try { System.IO.File.WriteAllText(outPath + ".err", ex.ToString()); } catch { } }
                 try { about.Close(); } catch { }
-                f.ExitApp();
             };
             f.Shown += delegate
             {
@@ -495,6 +494,9 @@ namespace EldaBex
                     // modal dialog, the tick still fires 1.6 s later inside that dialog's loop.
                     capture.Start();
                     f.ShowAbout();
+                    // Exiting inside the dialog's loop would let that loop take the quit message, so the
+                    // main loop never ends; the exit waits until the dialog has returned.
+                    f.ExitApp();
                 };
                 opener.Start();
             };
@@ -508,7 +510,7 @@ namespace EldaBex
             MainForm f = new MainForm(file);
             var t = new System.Windows.Forms.Timer();
             t.Interval = 3000;
-            t.Tick += delegate { t.Stop(); f.Close(); };
+            t.Tick += delegate { t.Stop(); f.ExitApp(); };
             f.Shown += delegate { t.Start(); };
             System.Windows.Forms.Application.Run(f);
         }
