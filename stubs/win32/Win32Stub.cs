@@ -52,7 +52,9 @@ namespace Win32Stub
         {
             Control c = Control.FromHandle(h);
             Rectangle r = c.Parent == null ? c.Bounds : c.RectangleToScreen(c.ClientRectangle);
-            using (Graphics g = Graphics.FromHdc(hdc)) g.CopyFromScreen(r.Location, Point.Empty, r.Size);
+            // X refuses a copy that runs past the screen's edge, so only the part on the screen is copied.
+            Rectangle v = Rectangle.Intersect(r, Screen.PrimaryScreen.Bounds);
+            using (Graphics g = Graphics.FromHdc(hdc)) g.CopyFromScreen(v.Location, new Point(v.X - r.X, v.Y - r.Y), v.Size);
             return true;
         }
     }
