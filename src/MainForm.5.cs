@@ -237,6 +237,8 @@ namespace EldaBex
             if (!menuOpen && !ctrl && !alt && key == Keys.Escape)
             {
                 if (disguiseMode) { SetDisguise(false); return true; }
+                // The auto-scroll toast tells the reader that Esc stops it.
+                if (autoTimer.Enabled) { ToggleAutoScroll(); return true; }
                 if (minimalMode) { SetMinimal(false); return true; }
                 if (sidePanel != null && sidePanel.Visible) { CloseSide(); return true; }
             }
