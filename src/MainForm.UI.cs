@@ -369,7 +369,8 @@ namespace EldaBex
             btnRegex.SetBounds(158, 58, 52, 28);
             // The result count is right-aligned near the edge, but never moves left of x 216, so
             // it cannot overlap the regex button that ends at 210.
-            searchInfo.SetBounds(Math.Max(216, w - 136), 58, 122, 28);
+            // Its width shrinks so the right edge stays 14 pixels inside a panel narrower than 352.
+            searchInfo.SetBounds(Math.Max(216, w - 136), 58, Math.Max(0, Math.Min(122, w - 230)), 28);
             // Results fill everything below the 96-pixel header made of the search field and the
             // button row.
             searchResults.SetBounds(0, 96, w, Math.Max(0, h - 96));
