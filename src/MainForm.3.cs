@@ -81,6 +81,8 @@ namespace EldaBex
    Resize += (s2, e2) => { DoLayout(); ArmTransparentContrast(); };
    ResizeEnd += (s2, e2) => ScheduleTaskbarSync();
    Move += (s2, e2) => { ArmTransparentContrast(); };
+   Activated += MainForm_Activated;
+   SystemColorsChanged += MainForm_SystemColorsChanged;
    Paint += (s2, e2) =>
    {
     if (!resizeMode) return;

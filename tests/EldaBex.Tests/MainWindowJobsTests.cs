@@ -163,7 +163,9 @@ namespace EldaBex.Tests
             Assert.Equal(page, Line(f));
             f.PagePrev();
             Assert.Equal(0, f.CurrentIndex());
-            // Space pages only while no button holds the focus.
+            // Space pages only while the reader or nothing has the focus. Mono leaves it on the first
+            // button, as its ActiveControl = null does not clear it; a click into the text moves it.
+            f.reader.Focus();
             Assert.True(Key(f, Keys.Space));
             Assert.Equal(page, Line(f));
             Key(f, Keys.PageDown);
