@@ -99,12 +99,12 @@ namespace EldaBex.Tests
             string csv = book.Replace(".txt", "-章节字数.csv"), utf8 = book.Replace(".txt", "-UTF8.txt");
             File.Delete(csv); File.Delete(utf8);
             var f = TestApp.Start(book);
-            f.ReloadEncoding("utf-8");
-            Assert.EndsWith("· UTF-8", f.lblStatusRight.Text);
-            Assert.DoesNotContain("山间", f.bookText);
-            f.ReloadEncoding("gbk");
-            Assert.EndsWith("· GBK", f.lblStatusRight.Text);
-            Assert.Contains("山间", f.bookText);
+            foreach (string e in new[] { "utf-8", "gbk" })
+            {
+                f.ReloadEncoding(e);
+                Assert.EndsWith("· " + e.ToUpper(), f.lblStatusRight.Text);
+                Assert.Equal(e == "gbk", f.bookText.Contains("山间"));
+            }
 
             FileDialog();
             Key(f, Keys.Control | Keys.S);
