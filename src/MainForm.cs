@@ -445,8 +445,8 @@ namespace EldaBex
         {
             S.CaptureProtect = !S.CaptureProtect;
             Store.SaveSettings(S);
-            ApplyStealth();
             ShowToast(S.CaptureProtect ? "已开启防截图：屏幕共享/截图时看不到此窗口" : "已关闭防截图");
+            ApplyStealth();
         }
 
         internal void ToggleAutoHide()

@@ -245,6 +245,7 @@ namespace EldaBex
             btnExit = HotkeyButton(delegate { StartCapture("exit", btnExit); });
             AddRow("退出程序", btnExit, 40);
             refreshers.Add(delegate { btnExit.Text = s.ExitHotkey; });
+            btnBoss.Text = s.BossHotkey; btnDisguise.Text = s.DisguiseHotkey; btnExit.Text = s.ExitHotkey;
             captureHint = UI.Text("点击上面的按钮后按下新的组合键（至少包含 Ctrl / Alt / Shift 之一），Esc 取消。",
                                   8.2f, P.Muted);
             captureHint.AutoSize = false; captureHint.SetBounds(30, y, 720, 20);
