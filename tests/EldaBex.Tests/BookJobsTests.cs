@@ -6,6 +6,8 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
+using static EldaBex.Tests.TestApp;
+
 namespace EldaBex.Tests
 {
     // Jobs 6-10: search, bookmarks, bookshelf, import and reading statistics, through MainForm as Program makes it.
@@ -23,8 +25,6 @@ namespace EldaBex.Tests
             }
             return TestApp.Book(name, sb.ToString(), new UTF8Encoding(false));
         }
-
-        static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
 
         static void Press(Form f, string text)
         {

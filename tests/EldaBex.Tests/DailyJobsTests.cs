@@ -6,27 +6,14 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
+using static EldaBex.Tests.TestApp;
+
 namespace EldaBex.Tests
 {
     public class DailyJobsTests
     {
         const BindingFlags NP = BindingFlags.Instance | BindingFlags.NonPublic;
-
-        static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
         static T Find<T>(Control c, string text) where T : Control { return All(c).OfType<T>().First(x => x.Text.StartsWith(text)); }
-
-        static void Press(Control c)
-        {
-            var e = new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0);
-            foreach (var m in new[] { "OnMouseDown", "OnMouseUp" }) typeof(Control).GetMethod(m, NP).Invoke(c, new object[] { e });
-        }
-
-        static void Key(Control f, Keys k)
-        {
-            var msg = new Message();
-            f.GetType().GetMethod("ProcessCmdKey", NP).Invoke(f, new object[] { msg, k });
-            TestApp.Pump(50);
-        }
 
         static void Tick(MainForm f) { typeof(MainForm).GetMethod("AlarmTick", NP).Invoke(f, null); TestApp.Pump(150); }
 

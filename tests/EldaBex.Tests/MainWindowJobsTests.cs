@@ -6,6 +6,8 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
+using static EldaBex.Tests.TestApp;
+
 namespace EldaBex.Tests
 {
     // Jobs 1-5: start, open a TXT, the sample, reading and the chapters panel, driven as menus and keys drive them.
@@ -24,28 +26,9 @@ namespace EldaBex.Tests
             return sb.ToString();
         }
 
-        static bool Key(MainForm f, Keys k)
-        {
-            object[] a = { new Message(), k };
-            bool r = (bool)typeof(MainForm).GetMethod("ProcessCmdKey", Any).Invoke(f, a);
-            Application.DoEvents();
-            return r;
-        }
-
         static void Raise(Control c, string method, EventArgs e) { c.GetType().GetMethod(method, Any).Invoke(c, new object[] { e }); }
 
-        static void Press(Control b)
-        {
-            var e = new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0);
-            Raise(b, "OnMouseDown", e);
-            Raise(b, "OnMouseUp", e);
-        }
-
         static int Line(MainForm f) { return f.reader.GetLineFromCharIndex(f.CurrentIndex() - f.viewStart); }
-
-        static string Toast(MainForm f) { return f.toast.Controls[0].Text; }
-
-        static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
 
         // Answers the next dialog (PromptDialog or the open-file dialog) with text, as a user typing and confirming.
         static void Answer(string text)

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 
 namespace EldaBex.Tests
@@ -39,6 +41,28 @@ namespace EldaBex.Tests
             Pump(100);
             f.Dispose();
         }
+
+        /// <summary>The control and everything inside it, depth first.</summary>
+        public static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
+
+        /// <summary>A left click as the mouse gives it (PillButton raises Click on the release).</summary>
+        public static void Press(Control c)
+        {
+            var e = new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0);
+            foreach (var m in new[] { "OnMouseDown", "OnMouseUp" })
+                typeof(Control).GetMethod(m, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
+        }
+
+        /// <summary>A key as the form's own key handling sees it; true when the form took it.</summary>
+        public static bool Key(Control f, Keys k)
+        {
+            bool r = (bool)f.GetType().GetMethod("ProcessCmdKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { new Message(), k });
+            Pump(50);
+            return r;
+        }
+
+        /// <summary>The text of the window's toast.</summary>
+        public static string Toast(MainForm f) { return f.toast.Controls[0].Text; }
 
         /// <summary>A TXT file in a temp folder.</summary>
         public static string Book(string name, string text, System.Text.Encoding enc)

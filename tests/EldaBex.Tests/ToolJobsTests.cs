@@ -11,6 +11,8 @@ using System.Windows.Forms;
 using Xunit;
 using Timer = System.Windows.Forms.Timer;
 
+using static EldaBex.Tests.TestApp;
+
 namespace EldaBex.Tests
 {
     // Jobs 17 (read aloud), 18 (encoding, CSV, UTF-8, copy, edit toggle), 19 (web page to TXT form), 23 (about, help, data folder).
@@ -20,18 +22,9 @@ namespace EldaBex.Tests
         public void Dispose() => Environment.SetEnvironmentVariable("PATH", path0);
 
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
-        static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
         static T Get<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
         static PillButton Btn(Control c, string text) => All(c).OfType<PillButton>().First(b => b.Text == text);
-        static string Toast(MainForm f) => f.toast.Controls[0].Text;
-        static void Key(MainForm f, Keys k) => typeof(MainForm).GetMethod("ProcessCmdKey", Any).Invoke(f, new object[] { new Message(), k });
         static bool Filled(string file) => File.Exists(file) && new FileInfo(file).Length > 0;
-
-        static void Press(Control c)
-        {
-            var e = new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0);
-            foreach (var m in new[] { "OnMouseDown", "OnMouseUp" }) typeof(Control).GetMethod(m, Any).Invoke(c, new object[] { e });
-        }
 
         static bool Until(Func<bool> ok, int ms = 15000)
         {

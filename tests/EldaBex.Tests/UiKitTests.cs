@@ -5,20 +5,13 @@ using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
+using static EldaBex.Tests.TestApp;
+
 namespace EldaBex.Tests
 {
     public class UiKitTests
     {
         // A press and release on the control, through its own mouse handling.
-        static void Press(Control c)
-        {
-            var e = new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0);
-            foreach (var m in new[] { "OnMouseDown", "OnMouseUp" })
-                typeof(Control).GetMethod(m, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
-        }
-
-        static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
-
         static string AskThen(string button, string text)
         {
             var t = new Timer { Interval = 300 };

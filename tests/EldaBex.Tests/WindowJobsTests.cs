@@ -6,6 +6,8 @@ using System.Text;
 using System.Windows.Forms;
 using Xunit;
 
+using static EldaBex.Tests.TestApp;
+
 namespace EldaBex.Tests
 {
     // Jobs 11–16: settings, themes and font size, compact/minimal, disguise, boss key and tray, stealth toggles.
@@ -16,17 +18,7 @@ namespace EldaBex.Tests
         static object Call(object o, string name, params object[] a) { return (o as Type ?? o.GetType()).GetMethod(name, Any).Invoke(o is Type ? null : o, a); }
 
         // A key as the window's own key handler receives it.
-        static void Key(MainForm f, Keys k) { Call(f, "ProcessCmdKey", new Message(), k); TestApp.Pump(50); }
-
-        static void Press(Control c)
-        {
-            var e = new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0);
-            foreach (var m in new[] { "OnMouseDown", "OnMouseUp" }) typeof(Control).GetMethod(m, Any).Invoke(c, new object[] { e });
-        }
-
         static void Down(Control c, Keys k) { typeof(Control).GetMethod("OnKeyDown", Any).Invoke(c, new object[] { new KeyEventArgs(k) }); }
-
-        static Control[] All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray(); }
 
         static PillButton Btn(Control f, string text) { return All(f).OfType<PillButton>().First(b => b.Text == text); }
 
@@ -40,8 +32,6 @@ namespace EldaBex.Tests
         [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(string name);
         [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XSetInputFocus(IntPtr d, IntPtr w, int revert, IntPtr time);
         [System.Runtime.InteropServices.DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr d);
-
-        static string Toast(MainForm f) { return f.toast.Controls[0].Text; }
 
         // Opens a modal dialog of type T and runs act on it; a failure in act closes the dialog and is raised here.
         static void Modal<T>(Action open, Action<T> act) where T : Form
