@@ -10,9 +10,9 @@ namespace EldaBex
     /// </summary>
     public static class Paths
     {
-        public static string DataDir { get; set; } = "";
+        public static string DataDir { get; private set; } = "";
         /// <summary>The other of the two data folders when both exist, else empty.</summary>
-        public static string MirrorDir { get; set; } = "";
+        public static string MirrorDir { get; private set; } = "";
 
         public static void Init()
         {

@@ -63,7 +63,7 @@ namespace EldaBex.Tests
             string root = Path.Combine(Path.GetTempPath(), "eldabex-import-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(root, "x"));
             Directory.CreateDirectory(Path.Combine(root, "y"));
-            Paths.DataDir = Path.Combine(root, "data");
+            TestApp.FreshData();
             string a = Path.Combine(root, "x", "书.txt"), b = Path.Combine(root, "y", "书.txt"), c = Path.Combine(root, "x", "副本.txt");
             File.WriteAllText(a, "第一章 甲");
             File.WriteAllText(b, "第一章 乙");
