@@ -106,7 +106,7 @@ namespace EldaBex
             m.Items.Add(MenuStyle.Item("隐藏到托盘", Keys.Alt | Keys.W, (s, e) => HideToTray()));
             m.Items.Add(MenuStyle.Item("帮助", Keys.F1, (s, e) => ShowHelp()));
             m.Items.Add(MenuStyle.Item("退出", Keys.Alt | Keys.Q, (s, e) => ExitApp()));
-            ShowMenuAt(m, screenPoint);
+            ShowMenuAt(m, PointToClient(screenPoint));
         }
 
         /// <summary>带当前主题标记的主题子菜单。</summary>

@@ -278,9 +278,9 @@ namespace EldaBex
             {
                 if (key == Keys.PageDown) { PageNext(); return true; }
                 if (key == Keys.PageUp) { PagePrev(); return true; }
-                // Space pages only when the reader or nothing has focus, so typing in other
-                // controls still works.
-                if (key == Keys.Space && (ActiveControl == null || ActiveControl == reader)) { PageNext(); return true; }
+                // Space pages only when the read-only reader or nothing has focus, so typing in
+                // edit mode and in other controls still works.
+                if (key == Keys.Space && (ActiveControl == null || (ActiveControl == reader && reader.ReadOnly))) { PageNext(); return true; }
             }
             if (ctrl && !alt && !shift && hasBook)
             {

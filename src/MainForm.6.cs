@@ -19,7 +19,7 @@ namespace EldaBex {
     /// because the early return in PagePrev skips its own update.
     /// </summary>
     bool LoadPrevSegment() { if (!pagedView || viewSegment <= 0) return false; LoadSegment(viewSegment - 1); ScrollToIndex(Math.Max(viewStart, viewEnd - 1)); try { Native.ScrollLines(reader.Handle, -VisibleLines()); } catch { } UpdateStatus(); stableIndex = LineStartOf(CurrentIndex()); return true; }
-    internal void PageNext() { if (!hasBook) return; StopSmoothScroll(); if (pagedView && AtViewBottom() && LoadNextSegment()) return; Native.ScrollLines(reader.Handle, VisibleLines()); UpdateStatus(); lastPos = CurrentIndex(); stableIndex = LineStartOf(lastPos); }
+    internal void PageNext() { if (!hasBook) return; StopSmoothScroll(); if (pagedView && AtViewBottom() && LoadNextSegment()) return; Native.ScrollLines(reader.Handle, VisibleLines()); UpdateStatus(); stableIndex = LineStartOf(CurrentIndex()); }
     internal void PagePrev() { if (!hasBook) return; StopSmoothScroll(); if (pagedView && AtViewTop() && LoadPrevSegment()) return; Native.ScrollLines(reader.Handle, -VisibleLines()); UpdateStatus(); lastPos = CurrentIndex(); stableIndex = LineStartOf(lastPos); }
     #endregion
 
@@ -81,6 +81,7 @@ namespace EldaBex {
         if (chaptersList != null) { chaptersList.Invalidate(); int vidx = chapterViewMap.IndexOf(cidx); if (vidx >= 0) { int top = chaptersList.TopIndex; if (vidx < top || vidx > top + 7) chaptersList.TopIndex = Math.Max(0, vidx - 2); } }
       }
       if (statusBar != null && statusBar.Visible) statusBar.Invalidate();
+      if (rail != null && rail.Visible) rail.Invalidate();
     }
     #endregion
 
@@ -264,8 +265,8 @@ namespace EldaBex {
       if (lines <= 0) return;
       autoAccum -= lines;
       if (pagedView && AtViewBottom() && LoadNextSegment()) return;
-      Native.ScrollLines(reader.Handle, lines); UpdateStatus(); lastPos = CurrentIndex();
-      stableIndex = LineStartOf(lastPos);
+      Native.ScrollLines(reader.Handle, lines); UpdateStatus();
+      stableIndex = LineStartOf(CurrentIndex());
     }
     internal void ToggleAutoScroll() {
       if (autoTimer.Enabled) { autoTimer.Stop(); ShowToast("自动滚动已停止"); return; }
@@ -283,7 +284,7 @@ namespace EldaBex {
     internal void SyncEditedText() {
       if (!hasBook) return;
       string s = reader.Text; int restore = 0;
-      if (!pagedView) { if (s == bookText) return; bookText = s; }
+      if (!pagedView) { if (s == bookText) return; restore = reader.GetCharIndexFromPosition(new Point(3,3)); bookText = s; }
       else { restore = viewStart + Math.Min(reader.GetCharIndexFromPosition(new Point(3,3)), s.Length); string n = bookText.Substring(0, viewStart) + s + bookText.Substring(viewEnd); if (n == bookText) return; bookText = n; }
       chapters = TextTools.ParseChapters(bookText);
       totalWords = TextTools.CountWords(bookText, 0, bookText.Length); totalChars = TextTools.CountVisibleChars(bookText);

@@ -68,6 +68,7 @@ namespace EldaBex
             quit.SetBounds(830, 10, 88, 30);
             quit.Click += (s, e) => Close();
             Header.Controls.Add(quit);
+            quit.BringToFront();
 
             var card1 = AddCard(20, 10, 480, 120, "01", "网页链接");
             AddHint(card1, 16, 36, 448, "粘贴章节页或目录页地址，支持 http / https");

@@ -129,7 +129,7 @@ namespace EldaBex
 
         private async Task<string> Fetch(string url)
         {
-            var tries = Math.Max(1, opt.Retries);
+            var tries = 1 + Math.Max(0, opt.Retries);
             for (var i = 1; ; i++)
             {
                 token.ThrowIfCancellationRequested();

@@ -4,7 +4,7 @@ namespace EldaBex
 {
     /// <summary>
     /// Settings for saving web chapters. DelayMs is the pause between requests and Retries the
-    /// number of attempts per page.
+    /// number of further attempts after a page fails.
     /// </summary>
     public class WebOptions
     {

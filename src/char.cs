@@ -302,8 +302,7 @@ namespace EldaBex {
             BookRecord b = list.SelectedItem as BookRecord;
             if (b == null) return;
             try {
-                if (File.Exists(b.Path)) Shell.OpenFile(b.Path);
-                else if (Directory.Exists(Path.GetDirectoryName(b.Path))) Shell.OpenFolder(Path.GetDirectoryName(b.Path));
+                if (Directory.Exists(Path.GetDirectoryName(b.Path))) Shell.OpenFolder(Path.GetDirectoryName(b.Path));
             } catch { }
         }
     }

@@ -26,6 +26,9 @@ namespace Win32Stub
             var box = Control.FromHandle(h) as TextBoxBase;
             // Mono's text box has no EM_LINESCROLL.
             if (msg == 0xB6 && box != null) { LineScroll(box, (int)l); return (IntPtr)1; }
+            // Nor has it the system move and size loop that WM_NCLBUTTONDOWN starts.
+            var form = Control.FromHandle(h) as Form;
+            if (msg == 0xA1 && form != null) { MoveOrSize(form, (int)w); return IntPtr.Zero; }
             return (IntPtr)Xplat("SendMessage", h, msg, w, l);
         }
 
@@ -45,6 +48,30 @@ namespace Win32Stub
             while (lo < hi) { int mid = (lo + hi + 1) / 2; if (top(mid) <= off) lo = mid; else hi = mid - 1; }
             int y = top(Math.Max(0, Math.Min(last, lo + lines)));
             sb.Value = Math.Max(sb.Minimum, Math.Min(y, sb.Maximum - sb.LargeChange + 1));
+        }
+
+        // As on Windows, the call returns once the left button is up. HTCAPTION (2) moves the window with the
+        // pointer; an edge or corner code (10 to 17) moves that edge or corner, within MinimumSize.
+        static void MoveOrSize(Form f, int ht)
+        {
+            Point start = Cursor.Position;
+            Rectangle b = f.Bounds;
+            Size min = f.MinimumSize;
+            bool left = ht == 10 || ht == 13 || ht == 16, right = ht == 11 || ht == 14 || ht == 17;
+            bool top = ht >= 12 && ht <= 14, bottom = ht >= 15 && ht <= 17;
+            while ((Control.MouseButtons & MouseButtons.Left) != 0)
+            {
+                Application.DoEvents();
+                int dx = Cursor.Position.X - start.X, dy = Cursor.Position.Y - start.Y;
+                Rectangle r = b;
+                if (ht == 2) r.Offset(dx, dy);
+                if (left) { r.X = Math.Min(b.X + dx, b.Right - min.Width); r.Width = b.Right - r.X; }
+                if (right) r.Width = Math.Max(min.Width, b.Width + dx);
+                if (top) { r.Y = Math.Min(b.Y + dy, b.Bottom - min.Height); r.Height = b.Bottom - r.Y; }
+                if (bottom) r.Height = Math.Max(min.Height, b.Height + dy);
+                if (r != f.Bounds) f.Bounds = r;
+                System.Threading.Thread.Sleep(10);
+            }
         }
 
         // The window's pixels as the screen shows them; PrintWindow callers show the window first.

@@ -138,10 +138,16 @@ namespace EldaBex.Tests
             double pct = Store.LoadLibrary().Find(a).Percent;
             Assert.True(pct > 0);
             f = TestApp.Start(null, false);
+            // Off Windows, Shell hands the folder to xdg-open.
+            string opened = FakeTool("xdg-open", "printf '%s' \"$1\" > \"$0.opened\"") + ".opened";
+            File.Delete(opened);
             try
             {
                 When("LibraryForm", lf =>
                 {
+                    Press(lf, "所在文件夹");
+                    for (int i = 0; i < 100 && !File.Exists(opened); i++) TestApp.Pump(50);
+                    Assert.Equal(Path.GetDirectoryName(a), File.ReadAllText(opened));
                     ListBox list = All(lf).OfType<ListBox>().Single();
                     TextBox search = All(lf).OfType<TextBox>().Single();
                     Assert.Equal(new[] { a, b }, list.Items.Cast<BookRecord>().Select(x => x.Path));
@@ -162,7 +168,7 @@ namespace EldaBex.Tests
                 Assert.Equal(Path.Combine(BookStore.BooksDir, "书架丙.txt"), f.bookPath);
                 Assert.Equal("第三本书。", f.reader.Lines[1]);
             }
-            finally { TestApp.Close(f); }
+            finally { TestApp.Close(f); Environment.SetEnvironmentVariable("PATH", Path0); }
         }
 
         [Fact]
@@ -204,6 +210,16 @@ namespace EldaBex.Tests
                 Assert.True(read > 0);
                 f.StatTick();
                 Assert.Equal(c0 + read, d.Chars);
+                // A page forward and an auto-scroll step are reading too.
+                foreach (Action step in new Action[] { f.PageNext, () => { f.autoAccum = 2; f.AutoScrollTick(); } })
+                {
+                    int at = f.CurrentIndex();
+                    step();
+                    Assert.True(f.CurrentIndex() > at);
+                    read += f.CurrentIndex() - at;
+                    f.StatTick();
+                    Assert.Equal(c0 + read, d.Chars);
+                }
                 // A jump of 2000 characters or more and a move back are not reading.
                 f.S.WheelMode = 2;
                 f.ScrollByWheel(-120 * 30);
@@ -211,13 +227,13 @@ namespace EldaBex.Tests
                 f.ScrollByWheel(120);
                 f.StatTick();
                 Assert.Equal(c0 + read, d.Chars);
-                Assert.Equal(s0 + 4, d.Seconds);
+                Assert.Equal(s0 + 6, d.Seconds);
                 f.Hide();
                 f.StatTick();
-                Assert.Equal(s0 + 4, d.Seconds);
+                Assert.Equal(s0 + 6, d.Seconds);
             }
             finally { TestApp.Close(f); }
-            Assert.Equal(s0 + 4, Store.LoadStats().Today.Seconds);
+            Assert.Equal(s0 + 6, Store.LoadStats().Today.Seconds);
             Assert.Equal(c0 + read, Store.LoadStats().Today.Chars);
         }
     }

@@ -173,8 +173,12 @@ namespace EldaBex.Tests
             TestApp.Pump(400);
             Assert.Equal(page - 4, Line(f));
 
+            // The rail's thumb is repainted as the place changes.
+            int paints = 0;
+            f.rail.Paint += delegate { paints++; };
             Key(f, Keys.Control | Keys.End);
             Assert.True(f.Percent() > 85);
+            Assert.True(paints > 0);
             var rail = new MouseEventArgs(MouseButtons.Left, 1, 5, 6 + (f.rail.Height - 12) / 4, 0);
             Raise(f.rail, "OnMouseDown", rail);
             Raise(f.rail, "OnMouseUp", rail);
@@ -187,6 +191,16 @@ namespace EldaBex.Tests
             f.GoToPercent();
             Assert.Equal("请输入数字", Toast(f));
             Assert.InRange(f.Percent(), 59, 60);
+
+            // The right-click menu opens at the pointer, which it is given in screen coordinates.
+            f.Location = new System.Drawing.Point(100, 40);
+            var at = new System.Drawing.Point(250, 140);
+            f.ShowReaderMenu(at);
+            TestApp.Pump(200);
+            var strips = (System.Collections.IList)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            var menu = strips.Cast<WeakReference>().Select(x => x.Target).OfType<ContextMenuStrip>().Single(m => m.Visible);
+            Assert.Equal(at.X, menu.Left);
+            menu.Close();
 
             int before = f.CurrentIndex();
             f.S.AutoScrollSpeed = 10;

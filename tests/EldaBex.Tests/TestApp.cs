@@ -64,6 +64,18 @@ namespace EldaBex.Tests
         /// <summary>The text of the window's toast.</summary>
         public static string Toast(MainForm f) { return f.toast.Controls[0].Text; }
 
+        public static readonly string Path0 = Environment.GetEnvironmentVariable("PATH");
+
+        /// <summary>A script of that name first on PATH, as the program would find the real tool; the test puts Path0 back.</summary>
+        public static string FakeTool(string name, string body)
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "EldaBexTools")).FullName, p = Path.Combine(dir, name);
+            File.WriteAllText(p, "#!/bin/sh\n" + body + "\n");
+            Process.Start("chmod", "+x " + p).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + Path0);
+            return p;
+        }
+
         /// <summary>A TXT file in a temp folder.</summary>
         public static string Book(string name, string text, System.Text.Encoding enc)
         {

@@ -18,8 +18,7 @@ namespace EldaBex.Tests
     // Jobs 17 (read aloud), 18 (encoding, CSV, UTF-8, copy, edit toggle), 19 (web page to TXT form), 23 (about, help, data folder).
     public class ToolJobsTests : IDisposable
     {
-        readonly string path0 = Environment.GetEnvironmentVariable("PATH");
-        public void Dispose() => Environment.SetEnvironmentVariable("PATH", path0);
+        public void Dispose() => Environment.SetEnvironmentVariable("PATH", Path0);
 
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
         static T Get<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
@@ -52,16 +51,6 @@ namespace EldaBex.Tests
                 d.AcceptButton.PerformClick();
                 return true;
             });
-        }
-
-        // A script of that name first on PATH, as the program would find the real tool.
-        string FakeTool(string name, string body)
-        {
-            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "EldaBexTools")).FullName, p = Path.Combine(dir, name);
-            File.WriteAllText(p, "#!/bin/sh\n" + body + "\n");
-            Process.Start("chmod", "+x " + p).WaitForExit();
-            Environment.SetEnvironmentVariable("PATH", dir + ":" + path0);
-            return p;
         }
 
         [Fact]
@@ -116,9 +105,15 @@ namespace EldaBex.Tests
 
             Key(f, Keys.Control | Keys.E);
             Assert.False(f.S.ReadOnly || f.reader.ReadOnly);
-            f.reader.AppendText("\n第3章 晴天\n天亮了。");
+            // In edit mode Space types a space instead of paging, and leaving it keeps the reading place.
+            f.reader.Focus();
+            Assert.False(Key(f, Keys.Space));
+            f.reader.AppendText("\n第3章 晴天\n" + string.Concat(Enumerable.Repeat("天亮了。\n", 300)));
+            f.ScrollToIndex(f.reader.Text.IndexOf("第3章"));
+            int here = f.CurrentIndex();
             Key(f, Keys.Control | Keys.E);
             Assert.True(f.S.ReadOnly && f.reader.ReadOnly);
+            Assert.Equal(here, f.CurrentIndex());
             Assert.Equal(3, f.chapters.Count);
             Assert.Equal(3, f.chaptersList.Items.Count);
             TestApp.Close(f);
@@ -211,7 +206,11 @@ namespace EldaBex.Tests
             Assert.Equal(30000, f.S.WebDelayMs);
             Assert.Equal("第1章\r\n\r\n雨下了1夜，街上没有行人。", File.ReadAllText(Path.Combine(outDir, "站书.txt")));
 
-            f.ExitEmbeddedMode();
+            // The header's 娱乐 lies above its title, and a click closes the converter.
+            var quit = Btn(w, "娱乐");
+            Assert.Same(quit, quit.Parent.GetChildAtPoint(new System.Drawing.Point(quit.Left + 4, quit.Top + 4)));
+            Press(quit);
+            Assert.Null(f.webForm);
             w = Web(f, "单页", root + "gone.html", "0", "0");
             Assert.True(Until(() => State(w) == "转换失败"), State(w));
             Assert.StartsWith("抓取失败：" + root + "gone.html", Get<Label>(w, "lblDetail").Text);

@@ -129,7 +129,7 @@ public class WebConverterTests : IDisposable
         var failing = new WebConverter();
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => Run(failing, WebMode.Single, "bad.html", new SyncProgress(), retries: 2));
         Assert.Contains(root + "bad.html", ex.Message);
-        Assert.Equal(2, hits["/bad.html"]);
+        Assert.Equal(3, hits["/bad.html"]);
         Assert.Null(failing.LastPartialPath);
     }
 
