@@ -23,11 +23,12 @@ namespace Win32Stub
 
         static IntPtr Send(IntPtr h, int msg, IntPtr w, IntPtr l)
         {
-            var box = Control.FromHandle(h) as TextBoxBase;
+            Control c = Control.FromHandle(h);
+            var box = c as TextBoxBase;
             // Mono's text box has no EM_LINESCROLL.
             if (msg == 0xB6 && box != null) { LineScroll(box, (int)l); return (IntPtr)1; }
             // Nor has it the system move and size loop that WM_NCLBUTTONDOWN starts.
-            var form = Control.FromHandle(h) as Form;
+            var form = c as Form;
             if (msg == 0xA1 && form != null) { MoveOrSize(form, (int)w); return IntPtr.Zero; }
             return (IntPtr)Xplat("SendMessage", h, msg, w, l);
         }
@@ -62,7 +63,8 @@ namespace Win32Stub
             while ((Control.MouseButtons & MouseButtons.Left) != 0)
             {
                 Application.DoEvents();
-                int dx = Cursor.Position.X - start.X, dy = Cursor.Position.Y - start.Y;
+                Point p = Cursor.Position;
+                int dx = p.X - start.X, dy = p.Y - start.Y;
                 Rectangle r = b;
                 if (ht == 2) r.Offset(dx, dy);
                 if (left) { r.X = Math.Min(b.X + dx, b.Right - min.Width); r.Width = b.Right - r.X; }

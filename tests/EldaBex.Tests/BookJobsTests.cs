@@ -146,7 +146,7 @@ namespace EldaBex.Tests
                 When("LibraryForm", lf =>
                 {
                     Press(lf, "所在文件夹");
-                    for (int i = 0; i < 100 && !File.Exists(opened); i++) TestApp.Pump(50);
+                    Assert.True(Until(() => Filled(opened)));
                     Assert.Equal(Path.GetDirectoryName(a), File.ReadAllText(opened));
                     ListBox list = All(lf).OfType<ListBox>().Single();
                     TextBox search = All(lf).OfType<TextBox>().Single();

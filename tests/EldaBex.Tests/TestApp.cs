@@ -34,6 +34,16 @@ namespace EldaBex.Tests
             do { Application.DoEvents(); System.Threading.Thread.Sleep(10); } while (sw.ElapsedMilliseconds < ms);
         }
 
+        /// <summary>Pumps until ok holds or ms pass; whether it holds.</summary>
+        public static bool Until(Func<bool> ok, int ms = 15000)
+        {
+            Stopwatch sw = Stopwatch.StartNew();
+            while (!ok() && sw.ElapsedMilliseconds < ms) Pump(50);
+            return ok();
+        }
+
+        public static bool Filled(string file) { return File.Exists(file) && new FileInfo(file).Length > 0; }
+
         /// <summary>Ends the window as 退出 does (the close button only hides it to the tray).</summary>
         public static void Close(MainForm f)
         {

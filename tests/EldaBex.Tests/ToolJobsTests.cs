@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -23,14 +22,6 @@ namespace EldaBex.Tests
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.NonPublic;
         static T Get<T>(object o, string name) => (T)o.GetType().GetField(name, Any).GetValue(o);
         static PillButton Btn(Control c, string text) => All(c).OfType<PillButton>().First(b => b.Text == text);
-        static bool Filled(string file) => File.Exists(file) && new FileInfo(file).Length > 0;
-
-        static bool Until(Func<bool> ok, int ms = 15000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!ok() && sw.ElapsedMilliseconds < ms) TestApp.Pump(50);
-            return ok();
-        }
 
         // While a modal dialog blocks the test, step runs on every tick until it returns true.
         static void Drive(Func<bool> step)
