@@ -347,7 +347,10 @@ namespace EldaBex
                 if (showStatus) statusBar.SetBounds(0, h - statusH, w, statusH);
                 if (sidePanel != null)
                 {
-                    sidePanel.SetBounds(w - sideW, 56, sideW, h - 56 - statusH);
+                    // A hidden panel keeps its 330 px and only moves past the right edge. Under Mono
+                    // a panel opened from zero width can be left with its children laid out at
+                    // that width, when the X server's late replies for the narrow window arrive.
+                    sidePanel.SetBounds(w - sideW, 56, 330, h - 56 - statusH);
                     if (btnContinueHere != null)
                     {
                         btnContinueHere.SetBounds(14, sidePanel.Height - 38, 140, 30);

@@ -12,6 +12,7 @@ namespace Win32Stub
         static readonly Type xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI");
         static readonly Type msgType = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
         static readonly FieldInfo vscroll = typeof(TextBoxBase).GetField("vscroll", BindingFlags.Instance | BindingFlags.NonPublic);
+        static readonly FieldInfo grab = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Grab", BindingFlags.Static | BindingFlags.NonPublic);
 
         // Mono's own message functions, so whatever its WinForms understands still arrives.
         static object Xplat(string name, IntPtr h, int msg, IntPtr w, IntPtr l)
@@ -38,6 +39,15 @@ namespace Win32Stub
             return (bool)Xplat("PostMessage", h, msg, w, l);
         }
 
+        // Mono grabs the pointer for the control under a press; Capture = false ungrabs it and tells the control.
+        static bool Release()
+        {
+            object g = grab.GetValue(null);
+            Control c = Control.FromHandle((IntPtr)g.GetType().GetField("Hwnd", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g));
+            if (c != null) c.Capture = false;
+            return true;
+        }
+
         // vscroll holds the offset in pixels. Like Windows, it stops at the first line and where the end of
         // the text reaches the bottom.
         static void LineScroll(TextBoxBase box, int lines)
@@ -52,7 +62,9 @@ namespace Win32Stub
         }
 
         // As on Windows, the call returns once the left button is up. HTCAPTION (2) moves the window with the
-        // pointer; an edge or corner code (10 to 17) moves that edge or corner, within MinimumSize.
+        // pointer; an edge or corner code (10 to 17) moves that edge or corner, within MinimumSize. Like the
+        // system loop, it holds the pointer itself and keeps the mouse messages from the controls, so none of
+        // them is left holding the pointer or sees the release; the window's focus is not touched.
         static void MoveOrSize(Form f, int ht)
         {
             Point start = Cursor.Position;
@@ -60,20 +72,34 @@ namespace Win32Stub
             Size min = f.MinimumSize;
             bool left = ht == 10 || ht == 13 || ht == 16, right = ht == 11 || ht == 14 || ht == 17;
             bool top = ht >= 12 && ht <= 14, bottom = ht >= 15 && ht <= 17;
-            while ((Control.MouseButtons & MouseButtons.Left) != 0)
+            var mouse = new MouseMessages();
+            Application.AddMessageFilter(mouse);
+            f.Capture = true;
+            try
             {
-                Application.DoEvents();
-                Point p = Cursor.Position;
-                int dx = p.X - start.X, dy = p.Y - start.Y;
-                Rectangle r = b;
-                if (ht == 2) r.Offset(dx, dy);
-                if (left) { r.X = Math.Min(b.X + dx, b.Right - min.Width); r.Width = b.Right - r.X; }
-                if (right) r.Width = Math.Max(min.Width, b.Width + dx);
-                if (top) { r.Y = Math.Min(b.Y + dy, b.Bottom - min.Height); r.Height = b.Bottom - r.Y; }
-                if (bottom) r.Height = Math.Max(min.Height, b.Height + dy);
-                if (r != f.Bounds) f.Bounds = r;
-                System.Threading.Thread.Sleep(10);
+                while (true)
+                {
+                    Application.DoEvents();
+                    // A release seen in DoEvents ends the loop before the pointer's later position is applied.
+                    if ((Control.MouseButtons & MouseButtons.Left) == 0) break;
+                    Point p = Cursor.Position;
+                    int dx = p.X - start.X, dy = p.Y - start.Y;
+                    Rectangle r = b;
+                    if (ht == 2) r.Offset(dx, dy);
+                    if (left) { r.X = Math.Min(b.X + dx, b.Right - min.Width); r.Width = b.Right - r.X; }
+                    if (right) r.Width = Math.Max(min.Width, b.Width + dx);
+                    if (top) { r.Y = Math.Min(b.Y + dy, b.Bottom - min.Height); r.Height = b.Bottom - r.Y; }
+                    if (bottom) r.Height = Math.Max(min.Height, b.Height + dy);
+                    if (r != f.Bounds) f.Bounds = r;
+                    System.Threading.Thread.Sleep(10);
+                }
             }
+            finally { f.Capture = false; Application.RemoveMessageFilter(mouse); }
+        }
+
+        class MouseMessages : IMessageFilter
+        {
+            public bool PreFilterMessage(ref Message m) { return m.Msg >= 0x200 && m.Msg <= 0x20E; }
         }
 
         // The window's pixels as the screen shows them; PrintWindow callers show the window first.

@@ -56,6 +56,13 @@ int PostMessage(void *h, int msg, void *w, void *l)
     return r && *r;
 }
 
+/* The control that took the pointer at a press lets it go, as the move loop that follows expects. */
+int ReleaseCapture(void)
+{
+    MonoBoolean *r = invoke("Release", 0, NULL);
+    return r && *r;
+}
+
 int PrintWindow(void *h, void *hdc, unsigned flags)
 {
     void *args[] = { &h, &hdc };
@@ -96,7 +103,6 @@ intptr_t CallNextHookEx(void *hook, int code, void *w, void *l) { return 0; }
 int GetWindowLong(void *h, int index) { return 0; }
 int SetWindowLong(void *h, int index, int value) { return 0; }
 int SetWindowPos(void *h, void *after, int x, int y, int cx, int cy, unsigned flags) { return 1; }
-int ReleaseCapture(void) { return 1; }
 int SetWindowTheme(void *h, const void *app, const void *ids) { return 0; }
 int DwmSetWindowAttribute(void *h, int attr, const void *value, int size) { return 0; }
 /* No window tree, device contexts or modules to report. */

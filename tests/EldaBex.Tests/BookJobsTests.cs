@@ -67,11 +67,14 @@ namespace EldaBex.Tests
             MainForm f = TestApp.Start(Novel("搜索.txt"));
             try
             {
-                f.ExpandForPanel(2);
+                int narrowest = int.MaxValue;
+                f.searchInfo.Resize += delegate { narrowest = Math.Min(narrowest, f.searchInfo.Width); };
+                TestApp.Key(f, Keys.Control | Keys.F);
                 f.searchBox.Text = "MOON";
                 TestApp.Pump(600);
                 Assert.Equal(48, f.searchResults.Items.Count);
                 Assert.Equal("共 48 处", f.searchInfo.Text);
+                Assert.True(f.searchInfo.Visible && f.searchInfo.Width > 0 && narrowest >= f.searchInfo.Width, "the count was laid out " + narrowest + " px wide");
                 var first = (SearchHit)f.searchResults.Items[0];
                 Assert.Contains("moon1x0", first.Snippet);
                 Assert.Equal("第1章 山路1", first.Chapter);

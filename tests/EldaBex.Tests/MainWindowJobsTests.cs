@@ -240,8 +240,17 @@ namespace EldaBex.Tests
             var sb = new StringBuilder();
             for (int i = 0; i < 6; i++) sb.Append(Novel(1, 30, "第" + nums[i] + "章 " + (i == 4 ? "归途" : "山行")));
             MainForm f = TestApp.Start(TestApp.Book("目录.txt", sb.ToString(), Encoding.UTF8));
+            // Under Mono, children laid out while the panel is narrower than itself can stay that way.
+            Control head = f.tabChapters.Parent;
+            int narrowest = int.MaxValue;
+            head.Resize += delegate { narrowest = Math.Min(narrowest, head.Width); };
+            Key(f, Keys.Alt | Keys.Right);
+            Key(f, Keys.Alt | Keys.Left);
             Key(f, Keys.Control | Keys.D);
             Assert.True(f.sidePanel.Visible);
+            Assert.Equal(f.sidePanel.ClientSize.Width, head.Width);
+            Assert.True(narrowest >= head.Width, "the header was laid out " + narrowest + " px wide");
+            Assert.True(f.chaptersList.Visible && f.chaptersList.Width == head.Width);
             Assert.Equal(6, f.chaptersList.Items.Count);
             Assert.Equal("共 6 章 · " + TextTools.FormatWords(f.totalWords) + " 字", f.chaptersInfo.Text);
 
