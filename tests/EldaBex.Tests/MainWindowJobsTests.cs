@@ -240,7 +240,7 @@ namespace EldaBex.Tests
             var sb = new StringBuilder();
             for (int i = 0; i < 6; i++) sb.Append(Novel(1, 30, "第" + nums[i] + "章 " + (i == 4 ? "归途" : "山行")));
             MainForm f = TestApp.Start(TestApp.Book("目录.txt", sb.ToString(), Encoding.UTF8));
-            // Under Mono, children laid out while the panel is narrower than itself can stay that way.
+            // Under Mono, a header laid out while the panel was narrow can be left at that width.
             Control head = f.tabChapters.Parent;
             int narrowest = int.MaxValue;
             head.Resize += delegate { narrowest = Math.Min(narrowest, head.Width); };
