@@ -3,6 +3,7 @@
 using System;
 using System.Drawing;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Win32Stub
@@ -13,6 +14,11 @@ namespace Win32Stub
         static readonly Type msgType = typeof(Control).Assembly.GetType("System.Windows.Forms.Msg");
         static readonly FieldInfo vscroll = typeof(TextBoxBase).GetField("vscroll", BindingFlags.Instance | BindingFlags.NonPublic);
         static readonly FieldInfo grab = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11").GetField("Grab", BindingFlags.Static | BindingFlags.NonPublic);
+        static readonly PropertyInfo lastPoint = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI+State").GetProperty("MousePosition");
+
+        // win32.c's own, which asks the X server rather than Mono's queue.
+        [DllImport("user32.dll")]
+        static extern short GetAsyncKeyState(int vk);
 
         // Mono's own message functions, so whatever its WinForms understands still arrives.
         static object Xplat(string name, IntPtr h, int msg, IntPtr w, IntPtr l)
@@ -61,18 +67,24 @@ namespace Win32Stub
             sb.Value = Math.Max(sb.Minimum, Math.Min(y, sb.Maximum - sb.LargeChange + 1));
         }
 
-        // As on Windows, the call returns once the left button is up. HTCAPTION (2) moves the window with the
-        // pointer; an edge or corner code (10 to 17) moves that edge or corner, within MinimumSize. Like the
-        // system loop, it holds the pointer itself and keeps the mouse messages from the controls, so none of
-        // them is left holding the pointer or sees the release; the window's focus is not touched.
+        // As on Windows, the call returns once the left button is up, and at once when the X server has it up
+        // already: a click's release still queued in Mono would keep the loop's DoEvents taking the keys typed
+        // next, which never reach ProcessCmdKey there. HTCAPTION (2) moves the window with the pointer; an edge
+        // or corner code (10 to 17) moves that edge or corner, within MinimumSize. Like the system loop, it holds
+        // the pointer itself and keeps the mouse messages from the controls, so none of them is left holding the
+        // pointer or sees the release; the window's focus is not touched. The drag ends where the button was let
+        // go, not short of it when one DoEvents takes the last motion and the release, nor where the pointer goes
+        // after it.
         static void MoveOrSize(Form f, int ht)
         {
+            if (GetAsyncKeyState(1) == 0) return;
             Point start = Cursor.Position;
             Rectangle b = f.Bounds;
             Size min = f.MinimumSize;
             bool left = ht == 10 || ht == 13 || ht == 16, right = ht == 11 || ht == 14 || ht == 17;
             bool top = ht >= 12 && ht <= 14, bottom = ht >= 15 && ht <= 17;
             var mouse = new MouseMessages();
+            Size back = Size.Empty;
             Application.AddMessageFilter(mouse);
             f.Capture = true;
             try
@@ -80,9 +92,11 @@ namespace Win32Stub
                 while (true)
                 {
                     Application.DoEvents();
-                    // A release seen in DoEvents ends the loop before the pointer's later position is applied.
-                    if ((Control.MouseButtons & MouseButtons.Left) == 0) break;
-                    Point p = Cursor.Position;
+                    if (mouse.Up == null && (Control.MouseButtons & MouseButtons.Left) == 0) break;
+                    System.Threading.Thread.Sleep(10);
+                    Point p = mouse.Up.HasValue ? mouse.Up.Value + back : Cursor.Position;
+                    // Once the X server has the button up, the point read may lie past the release still queued.
+                    if (mouse.Up == null && GetAsyncKeyState(1) == 0) continue;
                     int dx = p.X - start.X, dy = p.Y - start.Y;
                     Rectangle r = b;
                     if (ht == 2) r.Offset(dx, dy);
@@ -90,16 +104,32 @@ namespace Win32Stub
                     if (right) r.Width = Math.Max(min.Width, b.Width + dx);
                     if (top) { r.Y = Math.Min(b.Y + dy, b.Bottom - min.Height); r.Height = b.Bottom - r.Y; }
                     if (bottom) r.Height = Math.Max(min.Height, b.Height + dy);
-                    if (r != f.Bounds) f.Bounds = r;
-                    System.Threading.Thread.Sleep(10);
+                    if (r != f.Bounds)
+                    {
+                        Point o = f.Location;
+                        f.Bounds = r;
+                        // PointToScreen returns once the server has moved the window. A release it had before
+                        // that is in client points of the old place, so the move is taken back out of its point.
+                        f.PointToScreen(Point.Empty);
+                        back = GetAsyncKeyState(1) == 0 ? new Size(o.X - r.X, o.Y - r.Y) : Size.Empty;
+                    }
+                    if (mouse.Up != null) break;
                 }
             }
             finally { f.Capture = false; Application.RemoveMessageFilter(mouse); }
         }
 
+        // Keeps the screen point of the left button's first release (WM_LBUTTONUP). Its client point is read from
+        // Mono's record rather than lParam, where Mono packs a negative x so that it spoils y.
         class MouseMessages : IMessageFilter
         {
-            public bool PreFilterMessage(ref Message m) { return m.Msg >= 0x200 && m.Msg <= 0x20E; }
+            public Point? Up;
+
+            public bool PreFilterMessage(ref Message m)
+            {
+                if (m.Msg == 0x202 && Up == null) Up = Control.FromHandle(m.HWnd).PointToScreen((Point)lastPoint.GetValue(null));
+                return m.Msg >= 0x200 && m.Msg <= 0x20E;
+            }
         }
 
         // The window's pixels as the screen shows them; PrintWindow callers show the window first.
