@@ -45,12 +45,18 @@ namespace Win32Stub
             return (bool)Xplat("PostMessage", h, msg, w, l);
         }
 
+        // Where the press that the next move loop measures from went down, on the screen.
+        static Point? press;
+
         // Mono grabs the pointer for the control under a press; Capture = false ungrabs it and tells the control.
+        // Mono's last mouse position is still the press while that control's MouseDown handler runs, so it is
+        // kept for the move loop that every caller starts next.
         static bool Release()
         {
             object g = grab.GetValue(null);
             Control c = Control.FromHandle((IntPtr)g.GetType().GetField("Hwnd", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(g));
-            if (c != null) c.Capture = false;
+            press = null;
+            if (c != null) { press = c.PointToScreen((Point)lastPoint.GetValue(null)); c.Capture = false; }
             return true;
         }
 
@@ -74,11 +80,13 @@ namespace Win32Stub
         // the pointer itself and keeps the mouse messages from the controls, so none of them is left holding the
         // pointer or sees the release; the window's focus is not touched. The drag ends where the button was let
         // go, not short of it when one DoEvents takes the last motion and the release, nor where the pointer goes
-        // after it.
+        // after it. Like the system loop, it measures the drag from the press ReleaseCapture kept, not from where the
+        // pointer is when a busy window gets to it.
         static void MoveOrSize(Form f, int ht)
         {
+            Point start = press ?? Cursor.Position;
+            press = null;
             if (GetAsyncKeyState(1) == 0) return;
-            Point start = Cursor.Position;
             Rectangle b = f.Bounds;
             Size min = f.MinimumSize;
             bool left = ht == 10 || ht == 13 || ht == 16, right = ht == 11 || ht == 14 || ht == 17;
