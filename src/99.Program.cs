@@ -759,9 +759,10 @@ namespace EldaBex
                     var center = f.PointToScreen(new System.Drawing.Point(f.textHost.Left + 40, f.textHost.Top + 40));
                     // Always three downward notches. 0xFF880000L is built from a long rather than
                     // an unchecked int, so the IntPtr value differs on a 64-bit process. That lets
-                    // this switch exercise how the receiver reads the delta.
+                    // this switch exercise how the receiver reads the delta. A 32-bit IntPtr can't
+                    // hold that long, so there it is the int.
                     for (int i = 0; i < 3; i++)
-                        Native.PostMessage(f.Handle, 0x020A, (IntPtr)0xFF880000L, (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
+                        Native.PostMessage(f.Handle, 0x020A, (IntPtr)(IntPtr.Size == 8 ? 0xFF880000L : unchecked((int)0xFF880000)), (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
                 }
                 else if (a2.StartsWith("bg="))
                 {

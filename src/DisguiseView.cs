@@ -373,8 +373,9 @@ namespace EldaBex
         void GridRowPostPaint(object sender, DataGridViewRowPostPaintEventArgs e)
         {
             if (e.RowIndex < 0) return;
-            // The draw area is the row-header strip, with a 6 px right margin for the row number.
-            Rectangle bounds = new Rectangle(e.RowBounds.Left - grid.RowHeadersWidth, e.RowBounds.Top, grid.RowHeadersWidth - 6, e.RowBounds.Height);
+            // The draw area is the row-header strip, with a 6 px right margin for the row number. Row
+            // bounds start at the grid's left edge, so the strip is their left part.
+            Rectangle bounds = new Rectangle(e.RowBounds.Left, e.RowBounds.Top, grid.RowHeadersWidth - 6, e.RowBounds.Height);
             TextRenderer.DrawText(e.Graphics, (e.RowIndex+1).ToString(), rowFont, bounds,
                 Color.FromArgb(110,110,110), TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
         }

@@ -631,10 +631,11 @@ namespace EldaBex
                 S.WindowW = Width; S.WindowH = Height; S.WindowX = Left; S.WindowY = Top;
             }
 
-            compactMode = on;
             // The window returns to the normal state first, because setting Bounds on a minimized
-            // or maximized window does not take effect.
+            // or maximized window does not take effect. It does so before compactMode changes, so
+            // the resize it fires is not saved as the compact bounds.
             if (WindowState != FormWindowState.Normal) WindowState = FormWindowState.Normal;
+            compactMode = on;
 
             if (on)
             {

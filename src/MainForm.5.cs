@@ -611,7 +611,7 @@ namespace EldaBex
                 totalChars = TextTools.CountVisibleChars(data);
 
                 int idx = 0;
-                BookRecord rec = Library.Find(path);
+                BookRecord rec = FindLibraryRecord(path);
                 if (rec != null) idx = rec.Index;
                 // Segments must be built before scrolling, because ScrollToIndex maps global
                 // indices through them.

@@ -59,6 +59,7 @@ namespace EldaBex
         public const int WH_MOUSE_LL = 14, WM_LBUTTONDOWN = 0x201, WM_LBUTTONUP = 0x202, WM_RBUTTONDOWN = 0x204, WM_MOUSEWHEEL = 0x20A;
         public const int GWL_EXSTYLE = -20, WS_EX_TOOLWINDOW = 0x80, WS_EX_APPWINDOW = 0x40000;
         public const int EM_SETCHARFORMAT = 0x444, EM_SETPARAFORMAT = 0x447, SCF_ALL = 4;
+        public const int WM_GETFONT = 0x31;
         public const uint SWP_NOSIZE = 1, SWP_NOMOVE = 2, SWP_NOZORDER = 4, SWP_NOACTIVATE = 0x10, SWP_FRAMECHANGED = 0x20;
         public const uint GA_ROOT = 2, GW_HWNDNEXT = 2, OBJ_FONT = 6, WDA_NONE = 0, WDA_EXCLUDEFROMCAPTURE = 0x11;
         public const uint PFM_SPACEAFTER = 0x80, PFM_LINESPACING = 0x100;

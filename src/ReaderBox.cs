@@ -13,6 +13,8 @@ namespace EldaBex
         public event Action<int> WheelTurn;
         public event EventHandler Scrolled;
         public int WheelLines = 3;
+        // Wheel delta not yet scrolled, so deltas smaller than a notch add up to whole lines.
+        private int wheelRest;
 
         public ReaderBox()
         {
@@ -44,8 +46,10 @@ namespace EldaBex
                     if (WheelTurn != null) { WheelTurn(delta); return; }
                     // Wheel up gives a positive delta and a negative line count, which scrolls up.
                     // Example: delta 240 with WheelLines 3 gives -6 lines. A delta below 120 in
-                    // size gives 0.
-                    int lines = -(delta / 120) * Math.Max(1, WheelLines);
+                    // size gives 0 and is kept until the next ones make up a notch.
+                    wheelRest += delta;
+                    int lines = -(wheelRest / 120) * Math.Max(1, WheelLines);
+                    wheelRest %= 120;
                     Native.ScrollLines(Handle, lines);
                     if (Scrolled != null) Scrolled(this, EventArgs.Empty);
                     return;

@@ -419,8 +419,8 @@ namespace EldaBex
         }
 
         /// <summary>
-        /// Reads the font currently selected into the window's DC. That is only the font the window
-        /// drew with last, if any.
+        /// Reads the font the window says it draws with (WM_GETFONT). A window that answers none
+        /// falls back to the font selected into a DC of it, which is usually the stock font.
         /// </summary>
         private static FontSample ReadFont(Point p)
         {
@@ -432,7 +432,8 @@ namespace EldaBex
                 if (dc == IntPtr.Zero) return null;
                 try
                 {
-                    IntPtr hFont = Native.GetCurrentObject(dc, Native.OBJ_FONT);
+                    IntPtr hFont = Native.SendMessage(w, Native.WM_GETFONT, IntPtr.Zero, IntPtr.Zero);
+                    if (hFont == IntPtr.Zero) hFont = Native.GetCurrentObject(dc, Native.OBJ_FONT);
                     if (hFont == IntPtr.Zero) return null;
                     var lf = new Native.LOGFONT();
                     int r = Native.GetObject(hFont, System.Runtime.InteropServices.Marshal.SizeOf(typeof(Native.LOGFONT)), ref lf);

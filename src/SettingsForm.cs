@@ -523,7 +523,7 @@ namespace EldaBex
                 b.AutoWidth = false; b.Width = 92; b.Subtle = true; b.DrawBorder = true;
                 b.Margin = new Padding(0, 0, 8, 0);
                 // Picking a size also switches on compact mode, since the size only applies there.
-                b.Click += delegate { s.CompactW = w; s.CompactH = h; s.Compact = true; RefreshSizeButtons(flow); };
+                b.Click += delegate { s.CompactW = w; s.CompactH = h; s.Compact = true; RefreshSliders(); };
                 flow.Controls.Add(b);
             }
             PillButton custom = new PillButton("自定义…", 30);
@@ -544,7 +544,7 @@ namespace EldaBex
                     s.CompactW = Math.Max(280, Math.Min(1400, nw));
                     s.CompactH = Math.Max(160, Math.Min(1000, nh));
                     s.Compact = true;
-                    RefreshSizeButtons(flow);
+                    RefreshSliders();
                 }
             };
             flow.Controls.Add(custom);

@@ -101,7 +101,9 @@ namespace EldaBex {
             show.Text="释义已显示"; show.Enabled=false; know.Enabled=true; unknown.Enabled=true;
         }
         private void Answer(bool known) {
-            if(bank==null || qi>=queue.Count) return;
+            // While the answered word's meaning is held for a second, keys and the menu answer
+            // nothing, as the disabled buttons do.
+            if(bank==null || qi>=queue.Count || answerTimer.Enabled) return;
             // Answering before revealing shows the meaning first, then waits one second so it can
             // be read before the next word.
             bool wasHidden=!revealed;

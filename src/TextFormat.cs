@@ -48,8 +48,8 @@ namespace EldaBex
             pf.cbSize = Marshal.SizeOf(typeof(Native.PARAFORMAT2));
             pf.rgxTabs = new int[32];
             pf.dwMask = Native.PFM_LINESPACING | Native.PFM_SPACEAFTER;
-            // Rule 3 makes dyLineSpacing an exact height in twips.
-            pf.bLineSpacingRule = 3;
+            // Rule 4 makes dyLineSpacing an exact height in twips, also below single spacing.
+            pf.bLineSpacingRule = 4;
             int lines = compact ? s.CompactLineSpacing : s.LineSpacing;
             if (lines <= 0) lines = 100;
             int after = compact ? s.CompactParagraphSpacing : s.ParagraphSpacing;
@@ -75,13 +75,13 @@ namespace EldaBex
 
         private static void ApplyCharSpacing(ReaderBox rtb, int level)
         {
-            // Level 0 or below sends nothing, so earlier spacing on the text is left in place.
-            if (level <= 0) return;
+            // Level 0 or below sends spacing 0, so earlier spacing on the text is taken off.
+            if (level < 0) level = 0;
             var cf = new Native.CHARFORMAT2();
             cf.cbSize = Marshal.SizeOf(typeof(Native.CHARFORMAT2));
-            // 0x400000 is CFM_SPACING, so only sSpacing is changed, in steps of 15 twips per
+            // 0x200000 is CFM_SPACING, so only sSpacing is changed, in steps of 15 twips per
             // level.
-            cf.dwMask = 0x400000u;
+            cf.dwMask = 0x200000u;
             cf.sSpacing = (short)(level * 15);
             Native.SendMessage(rtb.Handle, Native.EM_SETCHARFORMAT, Native.SCF_ALL, ref cf);
         }

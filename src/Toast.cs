@@ -58,5 +58,12 @@ namespace EldaBex
             timer.Stop();
             timer.Start();
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            // A running timer would keep the disposed strip alive and still tick on it.
+            if (disposing) timer.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }

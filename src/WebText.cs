@@ -598,8 +598,13 @@ namespace EldaBex
                 if (string.IsNullOrEmpty(href) || href.StartsWith("#") || href.StartsWith("javascript:", StringComparison.OrdinalIgnoreCase)) continue;
                 // A bare 1–3 digit anchor counts only when its href looks like
                 // index_N/page_N/list_N/chapter_N.html, so page number bars in the text are
-                // ignored.
-                if (!pageLabel && !Regex.IsMatch(href, "(?i)(?:index|page|list|chapter)[_-]?\\d+\\.html?")) continue;
+                // ignored, and only when N is past the page being read, so the bar's first or
+                // current page is not taken for the next one.
+                const string pageRe = "(?i)(?:index|page|list|chapter)[_-]?(\\d+)\\.html?";
+                var num = Regex.Match(href, pageRe);
+                if (!pageLabel && !num.Success) continue;
+                var here = Regex.Match(baseUrl ?? "", pageRe);
+                if (!pageLabel && here.Success && long.Parse(num.Groups[1].Value) <= long.Parse(here.Groups[1].Value)) continue;
                 return Resolve(baseUrl, href);
             }
             return null;
@@ -610,20 +615,23 @@ namespace EldaBex
             if (string.IsNullOrEmpty(html) || string.IsNullOrEmpty(currentUrl)) return null;
             var cur = PageIndex(currentUrl);
             // PageIndex is 0 for a URL without _N.html, so the first follow-up page looked for is
-            // _1.
+            // _1, or _2 where the site counts the page without a suffix as the first.
             var want = cur + 1;
+            string second = null;
             var rx = new Regex("(?is)(?:href|src|data-url|value)\\s*=\\s*['\"]([^'\"]+_\\d+\\.html)['\"]|var\\s+\\w+\\s*=\\s*['\"]([^'\"]+_\\d+\\.html)['\"]", RegexOptions.Compiled);
             foreach (Match m in rx.Matches(html)) {
                 var href = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
                 var u = Resolve(baseUrl, href);
                 if (u == null) continue;
-                if (PageIndex(u) != want) continue;
+                var n = PageIndex(u);
+                if (n != want && !(cur == 0 && n == 2)) continue;
                 // The path before _N.html must match the current one, so page 2 of a different
                 // chapter is never followed.
                 if (!SameChapterStem(currentUrl, u)) continue;
-                return u;
+                if (n == want) return u;
+                if (second == null) second = u;
             }
-            return null;
+            return second;
         }
 
         private static int PageIndex(string url)

@@ -86,6 +86,8 @@ namespace EldaBex.Tests
             typeof(Control).GetMethod("OnClick", NP).Invoke(Find<Label>(o, "认识"), new object[] { EventArgs.Empty });
             Assert.Equal(3, Store.LoadStudy().TodayCount);
             Assert.NotNull(Find<Label>(o, "苹果")); // shown for a second before the next word
+            typeof(Control).GetMethod("OnKeyDown", NP).Invoke(o, new object[] { new KeyEventArgs(Keys.D1) });
+            Assert.Equal(3, Store.LoadStudy().TodayCount); // and the unseen next word gets no answer by key
             Key(f, Keys.Alt | Keys.S);
             Assert.False(o.Visible);
             Key(f, Keys.Alt | Keys.S);

@@ -69,6 +69,14 @@ namespace EldaBex.Tests
             f = TestApp.Start(b, false);
             Assert.Equal(b, f.bookPath);
             TestApp.Close(f);
+
+            // Moved to another folder, the book still opens at its place.
+            string moved = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "EldaBexMoved")).FullName, "甲.txt");
+            File.Copy(a, moved, true);
+            File.Delete(a);
+            f = TestApp.Start(moved, false);
+            Assert.Equal(at, f.CurrentIndex());
+            TestApp.Close(f);
         }
 
         [Fact]

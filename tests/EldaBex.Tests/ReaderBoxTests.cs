@@ -31,6 +31,10 @@ namespace EldaBex.Tests
                 Notch(box, 120);
                 Notch(box, 120);
                 Assert.Equal(0, TopLine(box));
+                // A smooth wheel's half notches add up to one.
+                Notch(box, -60);
+                Notch(box, -60);
+                Assert.Equal(4, TopLine(box));
             }
         }
     }

@@ -43,6 +43,13 @@ public class WebConverterTests : IDisposable
         pages["/book/2.html"] = utf8.GetBytes(Page("utf-8", "第2章 中途", "乙文上：雨下了一整夜，街上没有行人。", "<a href=\"2_1.html\">下一页</a>"));
         pages["/book/2_1.html"] = utf8.GetBytes(Page("utf-8", "第2章 中途", "乙文下：天亮时，雨终于停了。", "<a href=\"3.html\">下一章</a>"));
         pages["/book/3.html"] = Encoding.GetEncoding(936).GetBytes(Page("gbk", "第3章 终局", "丙文：故事到这里就结束了，再见。", ""));
+        // Contents in two pages behind a numbered bar; chapter 2's second page is named _2.
+        for (var i = 1; i <= 2; i++)
+            pages["/two/index_" + i + ".html"] = utf8.GetBytes("<html><head><title>二号书_目录</title></head><body><a href=\"" + i + ".html\">第" + i +
+                "章 第" + i + "页</a><a href=\"index_1.html\">1</a><a href=\"index_2.html\">2</a></body></html>");
+        pages["/two/1.html"] = utf8.GetBytes(Page("utf-8", "第1章 第1页", "丁文：风从山口吹进来，灯火摇了一下。", ""));
+        pages["/two/2.html"] = utf8.GetBytes(Page("utf-8", "第2章 第2页", "戊文上：她在窗前坐了很久，没有说话。", "<a href=\"2_2.html\">下一页</a>"));
+        pages["/two/2_2.html"] = utf8.GetBytes(Page("utf-8", "第2章 第2页", "戊文下：直到钟声响起，她才站起身来。", ""));
         server.Prefixes.Add(root);
         server.Start();
         new Thread(Serve) { IsBackground = true }.Start();
@@ -98,6 +105,9 @@ public class WebConverterTests : IDisposable
         Assert.Equal("完成", p.Last.Message);
         var again = await Run(new WebConverter(), WebMode.Whole, "book/", p);
         Assert.Equal(Path.Combine(dir, "测试书 (2).txt"), again.FilePath);
+        var two = await Run(new WebConverter(), WebMode.Whole, "two/index_1.html", p);
+        Assert.Equal(2, two.Pages);
+        InOrder(File.ReadAllText(two.FilePath), "丁文", "戊文上", "戊文下");
     }
 
     [Fact]

@@ -193,7 +193,15 @@ namespace EldaBex.Tests
             Assert.True(f.disguise.Visible);
             Assert.Equal("统计表.xlsx - Excel", f.Text);
             Assert.Equal(f.ClientSize, f.disguise.Size);
-            Down(All(f.disguise).OfType<DataGridView>().Single(), Keys.Escape);
+            var grid = All(f.disguise).OfType<DataGridView>().Single();
+            // The second row's header strip, inside its borders, shows its number in grey.
+            using (var bmp = new Bitmap(grid.Width, grid.Height))
+            {
+                grid.DrawToBitmap(bmp, new Rectangle(Point.Empty, grid.Size));
+                Rectangle r = grid.GetRowDisplayRectangle(1, true);
+                Assert.Contains(Enumerable.Range(r.Left + 3, grid.RowHeadersWidth - 6).SelectMany(x => Enumerable.Range(r.Top + 3, r.Height - 6).Select(y => bmp.GetPixel(x, y))), c => c.R < 160);
+            }
+            Down(grid, Keys.Escape);
             Assert.False(f.disguise.Visible || f.disguiseMode);
             Assert.Equal("w.txt", f.Text);
             Key(f, Keys.Control | Keys.Shift | Keys.M);
