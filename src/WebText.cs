@@ -588,6 +588,8 @@ namespace EldaBex
         public static string FindNextDirectoryPage(string html, string baseUrl)
         {
             if (string.IsNullOrEmpty(html)) return null;
+            const string pageRe = "(?i)(?:index|page|list|chapter)[_-]?(\\d+)\\.html?";
+            var here = Regex.Match(baseUrl ?? "", pageRe);
             foreach (Match m in AnchorRe.Matches(html)) {
                 var text = Regex.Replace(StripTags(m.Groups["text"].Value), "\\s+", "");
                 if (text.Length == 0) continue;
@@ -600,10 +602,8 @@ namespace EldaBex
                 // index_N/page_N/list_N/chapter_N.html, so page number bars in the text are
                 // ignored, and only when N is past the page being read, so the bar's first or
                 // current page is not taken for the next one.
-                const string pageRe = "(?i)(?:index|page|list|chapter)[_-]?(\\d+)\\.html?";
                 var num = Regex.Match(href, pageRe);
                 if (!pageLabel && !num.Success) continue;
-                var here = Regex.Match(baseUrl ?? "", pageRe);
                 if (!pageLabel && here.Success && long.Parse(num.Groups[1].Value) <= long.Parse(here.Groups[1].Value)) continue;
                 return Resolve(baseUrl, href);
             }
