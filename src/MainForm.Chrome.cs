@@ -52,8 +52,8 @@ namespace EldaBex
             btnBm = HeaderButton("书签", delegate { OpenSide(1); });
             btnStats = HeaderButton("统计", delegate { ShowStats(); });
             btnWeb = HeaderButton("转TXT", delegate { ShowWebConvert(); });
-            btnMode = HeaderButton("学习", delegate { ShowStudy(); });
-            btnMode.Accent = true;
+            btnStudy = HeaderButton("学习", delegate { ShowStudy(); });
+            btnStudy.Accent = true;
             btnMore = HeaderButton("⋯", delegate { ShowMoreMenu(); });
             btnHide = HeaderButton("隐藏", delegate { HideToTray(); });
             // Progress is saved before minimising, but only when a book is open.
@@ -67,7 +67,7 @@ namespace EldaBex
             titleBar.Controls.Add(btnBm);
             titleBar.Controls.Add(btnStats);
             titleBar.Controls.Add(btnWeb);
-            titleBar.Controls.Add(btnMode);
+            titleBar.Controls.Add(btnStudy);
             titleBar.Controls.Add(btnMore);
             titleBar.Controls.Add(btnHide);
             titleBar.Controls.Add(btnMin);
@@ -263,11 +263,11 @@ namespace EldaBex
         private void CenterWelcome()
         {
             if (welcomePanel == null || welcomeCard == null) return;
-            int w = Math.Max(0, (welcomePanel.ClientSize.Width - welcomeCard.Width) / 2);
+            int x = Math.Max(0, (welcomePanel.ClientSize.Width - welcomeCard.Width) / 2);
             // The card is centred, nudged 10 px upward, and never placed at negative coordinates
             // when the panel is smaller than the card.
-            int h = Math.Max(0, (welcomePanel.ClientSize.Height - welcomeCard.Height) / 2 - 10);
-            welcomeCard.Location = new Point(w, h);
+            int y = Math.Max(0, (welcomePanel.ClientSize.Height - welcomeCard.Height) / 2 - 10);
+            welcomeCard.Location = new Point(x, y);
         }
 
         private void TitleBarPaint(object sender, PaintEventArgs e)
@@ -283,10 +283,10 @@ namespace EldaBex
             int w = statusBar.Width;
             using (SolidBrush b = new SolidBrush(p.Border))
                 e.Graphics.FillRectangle(b, 0, 0, w, 1);
-            // progressPercent is on a 0–1000 scale, so 500 fills half the width; e.g. w=900 and
+            // progressPermille is on a 0–1000 scale, so 500 fills half the width; e.g. w=900 and
             // 500 gives 450 px. Fills of 0 or 1 px are skipped so an empty bar draws only the
             // border line.
-            int filled = (int)(w * (progressPercent / 1000.0));
+            int filled = (int)(w * (progressPermille / 1000.0));
             if (filled > 1)
                 using (SolidBrush b = new SolidBrush(p.Accent))
                     e.Graphics.FillRectangle(b, 0, 0, filled, 2);
@@ -420,8 +420,8 @@ namespace EldaBex
             btnDir.Visible = medium;
             btnHome.Visible = full;
             btnShelf.Visible = full;
-            btnMode.Visible = full;
-            btnMode.Text = "学习";
+            btnStudy.Visible = full;
+            btnStudy.Text = "学习";
 
             // Buttons are laid out right to left from a 12 px margin; Place moves the running
             // right edge left by width plus gap.
@@ -452,7 +452,7 @@ namespace EldaBex
             }
             if (full)
             {
-                Place(btnMode, ref right, 54, y, gap);
+                Place(btnStudy, ref right, 54, y, gap);
             }
 
             // The book and chapter labels take the space left of the leftmost placed button, less

@@ -279,9 +279,9 @@ namespace EldaBex
             }
             // The key holds both date and minute, so the alarm fires at most once per day at that
             // minute, and again on the next day.
-            string day = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
-            if (string.Equals(S.AlarmLastFired, day, StringComparison.Ordinal)) return;
-            S.AlarmLastFired = day;
+            string minuteKey = DateTime.Now.ToString("yyyy-MM-dd HH:mm");
+            if (string.Equals(S.AlarmLastFired, minuteKey, StringComparison.Ordinal)) return;
+            S.AlarmLastFired = minuteKey;
             try { Store.SaveSettings(S); } catch { }
             ShowAlarm();
         }

@@ -30,7 +30,7 @@ namespace EldaBex
             long lp = m.LParam.ToInt64();
             // The low and high words of lParam are sign-extended through short. Screen coordinates
             // on monitors left of or above the primary monitor are negative.
-            Point sp = new Point((int)(short)(lp & 0xFFFF), (int)(short)((lp >> 16) & 0xFFFF));
+            Point sp = new Point((short)(lp & 0xFFFF), (short)((lp >> 16) & 0xFFFF));
             Point cp = textHost.PointToClient(sp);
             if (!reader.Bounds.Contains(cp)) return false;
             // Returning false hands the message back to the normal window, so an editable, focused
@@ -114,9 +114,9 @@ namespace EldaBex
         private int HitTestEdge(Point c)
         {
             // The resize band is 7 px in compact mode and 6 px otherwise.
-            int er = compactMode ? 7 : 6;
-            bool left = c.X <= er, right = c.X >= ClientSize.Width - er;
-            bool top = c.Y <= er, bottom = c.Y >= ClientSize.Height - er;
+            int band = compactMode ? 7 : 6;
+            bool left = c.X <= band, right = c.X >= ClientSize.Width - band;
+            bool top = c.Y <= band, bottom = c.Y >= ClientSize.Height - band;
             if (left && top) return Win.HTTOPLEFT;
             if (right && top) return Win.HTTOPRIGHT;
             if (left && bottom) return Win.HTBOTTOMLEFT;
@@ -144,8 +144,8 @@ namespace EldaBex
             if (cur != null) { if (Cursor.Current != cur) Cursor.Current = cur; return; }
             // Only a resize cursor set here is reset to Default. Other cursors, such as the wait
             // cursor, are left alone.
-            Cursor k = Cursor.Current;
-            if (k == Cursors.SizeWE || k == Cursors.SizeNS || k == Cursors.SizeNWSE || k == Cursors.SizeNESW)
+            Cursor current = Cursor.Current;
+            if (current == Cursors.SizeWE || current == Cursors.SizeNS || current == Cursors.SizeNWSE || current == Cursors.SizeNESW)
                 Cursor.Current = Cursors.Default;
         }
 
@@ -435,38 +435,38 @@ namespace EldaBex
         private void AddSplit(int start, int end, string title)
         {
             if (end <= start) return;
-            int seg = start;
+            int segStart = start;
             // Full-size segments are emitted while more than PageSegmentSize characters remain.
             // The remainder, up to one segment in size, becomes the final segment below.
-            while (end - seg > PageSegmentSize)
+            while (end - segStart > PageSegmentSize)
             {
-                int cut = seg + PageSegmentSize;
+                int cut = segStart + PageSegmentSize;
                 if (cut >= bookText.Length) cut = bookText.Length - 1;
                 int search = Math.Min(cut, bookText.Length - 1);
-                int window = Math.Min(2000, Math.Max(1, search - seg));
+                int window = Math.Min(2000, Math.Max(1, search - segStart));
                 // The search window looks back at most 2000 characters from the cut, and at least
-                // 1, so LastIndexOf never scans before the segment start. For example, seg = 0 and
+                // 1, so LastIndexOf never scans before the segment start. For example, segStart = 0 and
                 // cut = 300000 scans 298001..300000.
                 int nl = bookText.LastIndexOf('\n', search, window);
                 // A cut moves to just after a newline only if that newline lies more than 50000
                 // characters into the segment. Otherwise the hard cut at PageSegmentSize stands,
                 // even if it falls in the middle of a line.
-                if (nl > seg + 50000) cut = nl + 1;
+                if (nl > segStart + 50000) cut = nl + 1;
                 // This guard keeps every segment non-empty, so the loop always advances and cannot
                 // spin forever.
-                if (cut <= seg) cut = seg + PageSegmentSize;
+                if (cut <= segStart) cut = segStart + PageSegmentSize;
                 TextSegment sg = new TextSegment();
-                sg.Start = seg;
-                sg.Length = cut - seg;
+                sg.Start = segStart;
+                sg.Length = cut - segStart;
                 sg.Title = title == null ? "" : title;
                 segments.Add(sg);
-                seg = cut;
+                segStart = cut;
             }
-            if (end > seg)
+            if (end > segStart)
             {
                 TextSegment sg = new TextSegment();
-                sg.Start = seg;
-                sg.Length = end - seg;
+                sg.Start = segStart;
+                sg.Length = end - segStart;
                 sg.Title = title == null ? "" : title;
                 segments.Add(sg);
             }
@@ -566,9 +566,9 @@ namespace EldaBex
                         bool bmChanged = false;
                         foreach (Bookmark b in Bookmarks.Items)
                         {
-                            string b1 = string.IsNullOrEmpty(b.BookPath) ? "" : Path.GetFileNameWithoutExtension(b.BookPath);
+                            string bookName = string.IsNullOrEmpty(b.BookPath) ? "" : Path.GetFileNameWithoutExtension(b.BookPath);
                             if (string.Equals(b.BookPath, oldPath, StringComparison.OrdinalIgnoreCase)
-                                || (b1.Length > 0 && string.Equals(b1, oldTitle, StringComparison.OrdinalIgnoreCase)))
+                                || (bookName.Length > 0 && string.Equals(bookName, oldTitle, StringComparison.OrdinalIgnoreCase)))
                             {
                                 b.BookPath = imported; bmChanged = true;
                             }
@@ -638,8 +638,8 @@ namespace EldaBex
                 });
 
                 welcomePanel.Visible = false;
-                lblBook.Text = System.IO.Path.GetFileNameWithoutExtension(path);
-                this.Text = System.IO.Path.GetFileName(path);
+                lblBook.Text = Path.GetFileNameWithoutExtension(path);
+                this.Text = Path.GetFileName(path);
                 currentChapterIndex = -1;
                 sessionStart = DateTime.Now;
                 sessionChars = 0;
@@ -660,7 +660,7 @@ namespace EldaBex
                 }
 
                 ApplyStealth();
-                ShowToast("已打开 " + System.IO.Path.GetFileName(path) + " · " + bookEncodingName
+                ShowToast("已打开 " + Path.GetFileName(path) + " · " + bookEncodingName
                     + " · " + chapters.Count + " 章" + (compactMode ? " · 右键菜单" : ""));
             }
             catch (Exception ex)
@@ -771,13 +771,13 @@ namespace EldaBex
             catch { }
             lastPos = CurrentIndex();
             int globalIdx = Math.Max(0, Math.Min(index + (pagedView ? viewStart : 0), bookText.Length));
-            int lstart = CurrentIndex();
+            int topIndex = CurrentIndex();
             // 页首仍停在视图起点而目标明显更靠后时，以目标位置为稳定位置；
             // 否则取页首所在行的行首
-            if (globalIdx > 0 && lstart <= (pagedView ? viewStart : 0) && globalIdx > lstart + 2)
+            if (globalIdx > 0 && topIndex <= (pagedView ? viewStart : 0) && globalIdx > topIndex + 2)
                 stableIndex = globalIdx;
             else
-                stableIndex = LineStartOf(lstart);
+                stableIndex = LineStartOf(topIndex);
             UpdateStatus();
         }
 

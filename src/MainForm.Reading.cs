@@ -39,26 +39,26 @@ namespace EldaBex {
     internal void GoToPercent() {
       if (!hasBook) return;
       string input = PromptDialog.Ask(this, "跳转进度", "输入 0 - 100 之间的百分比", Math.Round(Percent()).ToString("0"));
-      if (input == null) return; double p;
-      if (!double.TryParse(input, out p)) { ShowToast("请输入数字"); return; }
+      if (input == null) return; double pct;
+      if (!double.TryParse(input, out pct)) { ShowToast("请输入数字"); return; }
       // Input outside 0–100 is clamped instead of rejected.
-      p = Math.Max(0, Math.Min(100, p));
+      pct = Math.Max(0, Math.Min(100, pct));
       // A percentage maps linearly onto characters. For example, 25 in a 400000-character book
       // scrolls to index 100000.
-      ScrollToIndex((int)(bookText.Length * p / 100.0));
-      ShowToast("已跳转到 " + p.ToString("0.0") + "%");
+      ScrollToIndex((int)(bookText.Length * pct / 100.0));
+      ShowToast("已跳转到 " + pct.ToString("0.0") + "%");
     }
 
     #endregion
     #region === 状态栏 ===
     internal void UpdateStatus() {
       if (lblStatusLeft == null) return;
-      if (!hasBook) { lblStatusLeft.Text = "就绪"; lblStatusRight.Text = ""; progressPercent = 0; if (statusBar != null && statusBar.Visible) statusBar.Invalidate(); return; }
+      if (!hasBook) { lblStatusLeft.Text = "就绪"; lblStatusRight.Text = ""; progressPermille = 0; if (statusBar != null && statusBar.Visible) statusBar.Invalidate(); return; }
       int idx = CurrentIndex();
       // An empty book shows 0% instead of dividing by zero.
       double pct = bookText.Length > 0 ? idx * 100.0 / bookText.Length : 0;
-      // progressPercent is kept in tenths of a percent. For example, 37.46% is stored as 375.
-      progressPercent = (int)Math.Round(pct * 10);
+      // progressPermille is kept in tenths of a percent. For example, 37.46% is stored as 375.
+      progressPermille = (int)Math.Round(pct * 10);
       Chapter cur = TextTools.FindChapter(chapters, idx);
       int cidx = cur != null ? chapters.IndexOf(cur) : -1;
       lblStatusLeft.Text = "第 " + (cidx + 1) + "/" + chapters.Count + " 章 · " + pct.ToString("0.0") + "%";
@@ -285,7 +285,7 @@ namespace EldaBex {
       if (!hasBook) return;
       string s = reader.Text; int restore = 0;
       if (!pagedView) { if (s == bookText) return; restore = reader.GetCharIndexFromPosition(new Point(3,3)); bookText = s; }
-      else { restore = viewStart + Math.Min(reader.GetCharIndexFromPosition(new Point(3,3)), s.Length); string n = bookText.Substring(0, viewStart) + s + bookText.Substring(viewEnd); if (n == bookText) return; bookText = n; }
+      else { restore = viewStart + Math.Min(reader.GetCharIndexFromPosition(new Point(3,3)), s.Length); string merged = bookText.Substring(0, viewStart) + s + bookText.Substring(viewEnd); if (merged == bookText) return; bookText = merged; }
       chapters = TextTools.ParseChapters(bookText);
       totalWords = TextTools.CountWords(bookText, 0, bookText.Length); totalChars = TextTools.CountVisibleChars(bookText);
       // The restore position is clamped into [0, Length-1]. For an empty book, Length-1 is -1, so

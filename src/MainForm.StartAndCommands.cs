@@ -62,12 +62,12 @@ namespace EldaBex
    anchorButton.Accent = true; anchorButton.AutoWidth = false;
    anchorButton.SetBounds(20, 20, 150, 30);
    anchorButton.Visible = false;
-   anchorButton.Click += (s2, e2) => ContinueFromAnchor();
+   anchorButton.Click += (s, e) => ContinueFromAnchor();
    Controls.Add(anchorButton);
    anchorButton.BringToFront();
    anchorTimer = new Timer();
    anchorTimer.Interval = 3500;
-   anchorTimer.Tick += (s2, e2) => { anchorTimer.Stop(); if (anchorButton != null) anchorButton.Visible = false; };
+   anchorTimer.Tick += (s, e) => { anchorTimer.Stop(); if (anchorButton != null) anchorButton.Visible = false; };
    reader.MouseClick += AnchorOnMouseClick;
    RestoreWindow();
    ApplySettings();
@@ -78,22 +78,22 @@ namespace EldaBex
 
    DragEnter += FormDragEnter;
    DragDrop += FormDragDrop;
-   Resize += (s2, e2) => { DoLayout(); ArmTransparentContrast(); };
-   ResizeEnd += (s2, e2) => ScheduleTaskbarSync();
-   Move += (s2, e2) => { ArmTransparentContrast(); };
+   Resize += (s, e) => { DoLayout(); ArmTransparentContrast(); };
+   ResizeEnd += (s, e) => ScheduleTaskbarSync();
+   Move += (s, e) => { ArmTransparentContrast(); };
    Activated += MainForm_Activated;
    SystemColorsChanged += MainForm_SystemColorsChanged;
-   Paint += (s2, e2) =>
+   Paint += (s, e) =>
    {
     if (!resizeMode) return;
-    using (var pen = new Pen(Palette.Current.Accent, 1f)) e2.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
+    using (var pen = new Pen(Palette.Current.Accent, 1f)) e.Graphics.DrawRectangle(pen, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
    };
    FormClosing += MainFormClosing;
    // Progress is saved on every deactivation, so switching away never loses the position even if
    // the process is later killed.
-   Deactivate += (s2, e2) => { if (hasBook) SaveProgress(); if (S.HideOnMouseLeave) ArmHideTimer(); };
-   MouseLeave += (s2, e2) => ArmHideTimer();
-   Activated += (s2, e2) =>
+   Deactivate += (s, e) => { if (hasBook) SaveProgress(); if (S.HideOnMouseLeave) ArmHideTimer(); };
+   MouseLeave += (s, e) => ArmHideTimer();
+   Activated += (s, e) =>
    {
     hideTimer.Stop();
     if (compactMode && S.AlwaysOnTop && !TopMost) TopMost = true;
@@ -107,7 +107,7 @@ namespace EldaBex
     }
    };
 
-   Shown += (s2, e2) =>
+   Shown += (s, e) =>
    {
     bool loaded = false;
     // A file passed on the command line wins over the last book. A missing file falls through to
@@ -196,7 +196,7 @@ namespace EldaBex
     dlg.Content.Controls.Add(copied);
     var copyBtn = new PillButton("复制邮箱", 28); copyBtn.AutoWidth = false; copyBtn.Subtle = true; copyBtn.DrawBorder = true;
     copyBtn.SetBounds(290, 158, 92, 30);
-    copyBtn.Click += (s2, e2) =>
+    copyBtn.Click += (s, e) =>
     {
      try { Clipboard.SetText(mail.Text); copied.Text = "已复制到剪贴板"; copied.ForeColor = p.Accent; }
      catch (Exception ex) { copied.Text = "复制失败：" + ex.Message; copied.ForeColor = p.Muted; }
@@ -212,12 +212,12 @@ namespace EldaBex
     var check = new PillButton("确认", 28); check.AutoWidth = false; check.Subtle = true; check.DrawBorder = true;
     check.SetBounds(216, 225, 72, 30);
     dlg.Content.Controls.Add(check);
-    var wrong = UI.Text("", 8.5f, p.Muted); wrong.Location = new Point(298, 230); dlg.Content.Controls.Add(wrong);
+    var eggStatus = UI.Text("", 8.5f, p.Muted); eggStatus.Location = new Point(298, 230); dlg.Content.Controls.Add(eggStatus);
 
     // 口令一致后用 Timer 稍后打开彩蛋窗口 —— 避免在当前事件处理里
     // 同步开另一个弹窗，显示上更顺滑。
     var eggTimer = new Timer(); eggTimer.Interval = 420;
-    eggTimer.Tick += (s2, e2) =>
+    eggTimer.Tick += (s, e) =>
     {
      eggTimer.Stop();
      try { using (EasterEggForm egg = new EasterEggForm()) egg.ShowDialog(dlg); }
@@ -227,11 +227,11 @@ namespace EldaBex
     EventHandler doCheck = (s, e) =>
     {
      if (string.Equals((pwd.Text ?? "").Trim(), "EASTER_EGG_PASSPHRASE", StringComparison.OrdinalIgnoreCase))
-     { wrong.Text = "输入正确 ✔"; wrong.ForeColor = p.Accent; pwd.Clear();
+     { eggStatus.Text = "输入正确 ✔"; eggStatus.ForeColor = p.Accent; pwd.Clear();
        // Stopping before starting restarts the 420 ms wait. Repeated confirms within that window
        // open the egg dialog only once.
        eggTimer.Stop(); eggTimer.Start(); }
-     else { wrong.Text = "口令不正确"; wrong.ForeColor = p.Muted; pwd.SelectAll(); }
+     else { eggStatus.Text = "口令不正确"; eggStatus.ForeColor = p.Muted; pwd.SelectAll(); }
     };
     check.Click += doCheck;
     pwd.KeyDown += (s, e) =>
@@ -272,10 +272,10 @@ namespace EldaBex
      Chapter c = chapters[i];
      // This is the share of the book before the chapter start. A chapter starting at 5000 in a
      // 20000-character book gives 25.00%. An empty book yields 0 instead of dividing by zero.
-     double r = bookText.Length > 0 ? (double)c.Start * 100.0 / bookText.Length : 0;
+     double percent = bookText.Length > 0 ? c.Start * 100.0 / bookText.Length : 0;
      // Titles are quoted, with inner quotes doubled, so commas or quotes in a chapter title do not
      // break the CSV columns.
-     sb.AppendLine("\"" + c.Title.Replace("\"", "\"\"") + "\"," + c.Words + "," + c.Start + "," + r.ToString("0.00") + "%");
+     sb.AppendLine("\"" + c.Title.Replace("\"", "\"\"") + "\"," + c.Words + "," + c.Start + "," + percent.ToString("0.00") + "%");
     }
     // UTF8Encoding(true) writes a byte order mark, so readers that guess the encoding open the
     // Chinese headers as UTF-8.

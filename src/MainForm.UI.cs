@@ -458,7 +458,7 @@ namespace EldaBex
             // Resetting the index forces the current chapter to be worked out again against the
             // new chapter list.
             currentChapterIndex = -1;
-            if (btnContinueHere != null) btnContinueHere.Visible = hasBook && !(chapters.Count > 1);
+            if (btnContinueHere != null) btnContinueHere.Visible = hasBook && chapters.Count <= 1;
             RebuildChapterView();
             UpdateStatus();
         }
@@ -647,7 +647,7 @@ namespace EldaBex
             }
         }
 
-        private void jumpTimer_Tick()
+        private void OnHookLeftButtonDown()
         {
             if (IsDisposed) return;
             Activate();
@@ -658,7 +658,7 @@ namespace EldaBex
                 // Mouse capture is released and a caption-click is sent, so Windows starts a
                 // native window drag from the current press.
                 Native.ReleaseCapture();
-                Native.SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); // WM_NCLBUTTONDOWN, HTCAPTION
+                Native.SendMessage(Handle, Win.WM_NCLBUTTONDOWN, new IntPtr(Win.HTCAPTION), IntPtr.Zero);
             }
         }
 

@@ -175,7 +175,7 @@ namespace EldaBex
                 }
                 if (msg == Native.WM_LBUTTONDOWN)
                 {
-                    BeginInvoke(new Action(jumpTimer_Tick));
+                    BeginInvoke(new Action(OnHookLeftButtonDown));
                     return (IntPtr)1;
                 }
                 // 左键抬起也吞掉
@@ -234,8 +234,8 @@ namespace EldaBex
                 int exStyle = Native.GetWindowLong(Handle, Native.GWL_EXSTYLE);
                 // The taskbar button is removed only while the setting is on and the window is not
                 // minimized. A minimized tool window would have no button to restore it from.
-                bool show = S.HideTaskbarIcon && WindowState != FormWindowState.Minimized;
-                if (show)
+                bool hide = S.HideTaskbarIcon && WindowState != FormWindowState.Minimized;
+                if (hide)
                 {
                     // A tool-window style without the app-window style keeps the window off the
                     // taskbar.
@@ -352,10 +352,10 @@ namespace EldaBex
                     {
                         using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(r.Left, r.Top, 0, 0, new Size(8, 8));
                         int sr = 0, sg = 0, sb = 0;
-                        for (int a = 0; a < 8; a++)
-                            for (int b = 0; b < 8; b++)
+                        for (int row = 0; row < 8; row++)
+                            for (int col = 0; col < 8; col++)
                             {
-                                var c = bmp.GetPixel(b, a);
+                                var c = bmp.GetPixel(col, row);
                                 sr += c.R; sg += c.G; sb += c.B;
                             }
                         // This averages the 64 pixels of the 8×8 block, giving 64 as the divisor.
@@ -795,7 +795,7 @@ namespace EldaBex
             lblChapterTop.Text = "把 TXT 拖进来，或按 Ctrl+O 打开";
             lblStatusLeft.Text = "就绪";
             lblStatusRight.Text = "";
-            progressPercent = 0;
+            progressPermille = 0;
             statusBar.Invalidate();
             CenterWelcome();
             ApplyStealth();

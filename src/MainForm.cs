@@ -23,7 +23,7 @@ namespace EldaBex
         internal Label welcomeTitle, welcomeDot; internal Panel welcomeLine;
         internal List<Label> welcomeMuted = new List<Label>();
         internal PillButton btnDir, btnSearch, btnBm, btnStats, btnWeb, btnHide, btnMore, btnMin, btnClose;
-        internal PillButton btnMode, btnHome, btnShelf;
+        internal PillButton btnStudy, btnHome, btnShelf;
         PillButton anchorButton; Timer anchorTimer; int anchorIndex;
         internal PillButton wOpen, wSample, wShelf, wFortune;
         internal Toast toast;
@@ -55,7 +55,7 @@ namespace EldaBex
         internal int totalWords, totalChars;
         internal bool hasBook;
         internal bool minimalMode, disguiseMode, compactMode, returnToCompact;
-        internal int currentChapterIndex, progressPercent, lastPos;
+        internal int currentChapterIndex, progressPermille, lastPos;
         internal int sessionChars, stableIndex;
         internal DateTime sessionStart;
         internal double autoAccum;
@@ -159,7 +159,7 @@ namespace EldaBex
                 // 0x4000 is MOD_NOREPEAT, so holding CapsLock does not flood page turns; 0x14 is
                 // the CapsLock virtual-key code, and it has no modifier, so registering it takes
                 // the key from every other program while it is held.
-                try { ok = Native.RegisterHotKey(Handle, HK_CAPS, 0x4000, 0x14); } catch { }
+                try { ok = Native.RegisterHotKey(Handle, HK_CAPS, 0x4000, (int)Keys.CapsLock); } catch { }
                 if (!ok) ShowToast("CapsLock 翻页键注册失败（可能已被占用）");
             }
         }
@@ -233,7 +233,7 @@ namespace EldaBex
             // 关闭除主窗口外的所有窗口
             List<Form> list = new List<Form>();
             foreach (Form f in Application.OpenForms)
-                if (f != null && f != (Form)this && !f.IsDisposed) list.Add(f);
+                if (f != null && f != this && !f.IsDisposed) list.Add(f);
             foreach (Form f in list) { try { f.Close(); } catch { } }
         }
 
@@ -259,7 +259,7 @@ namespace EldaBex
             foreach (Form f in Application.OpenForms) forms.Add(f);
             foreach (Form f in forms)
             {
-                if (f == null || f == (Form)this || f.IsDisposed) continue;
+                if (f == null || f == this || f.IsDisposed) continue;
                 // Forms with TopLevel false are the embedded pages hosted in modeHost, and they
                 // hide with the main window.
                 if (!f.TopLevel || !f.Visible) continue; // studyOverlay / 嵌入页会单独处理
@@ -493,8 +493,7 @@ namespace EldaBex
                         // The first file is imported again to get its library path so it can be
                         // opened at once; the discarded out flag reports whether it was already
                         // present.
-                        bool _; string p = BookStore.Import(ofd.FileNames[0], out _);
-                        OpenBook(p, null);   // 直接打开第一本
+                        OpenBook(BookStore.Import(ofd.FileNames[0], out _), null);   // 直接打开第一本
                     }
                     ShowToast("已导入 " + n + " 本到书库（Ctrl+L 打开书架）");
                     Store.SaveLibrary(Library);
