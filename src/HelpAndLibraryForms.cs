@@ -67,10 +67,10 @@ namespace EldaBex {
             // ignored and the default look stays.
             try { Native.SetWindowTheme(rtb.Handle, "DarkMode_Explorer", null); } catch { }
 
-            PillButton ok = new PillButton("关闭", 36); ok.Accent = true; ok.AutoWidth = false;
-            ok.SetBounds(664, 590, 86, 36);
-            ok.Click += delegate { Close(); };
-            Content.Controls.Add(ok);
+            PillButton close = new PillButton("关闭", 36); close.Accent = true; close.AutoWidth = false;
+            close.SetBounds(664, 590, 86, 36);
+            close.Click += delegate { Close(); };
+            Content.Controls.Add(close);
         }
 
         /// <summary>

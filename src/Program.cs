@@ -84,8 +84,8 @@ namespace EldaBex
                 // ShowDialog blocks until the splash closes itself, so the recorded time covers
                 // the full animation.
                 using (var s = new SplashForm()) { s.ShowDialog(); }
-                string sp = args.Length > 1 ? args[1] : Paths.Of("splashtest.txt");
-                File.WriteAllText(sp, "closed after " + (int)(DateTime.Now - t0).TotalMilliseconds + " ms",
+                string outPath = args.Length > 1 ? args[1] : Paths.Of("splashtest.txt");
+                File.WriteAllText(outPath, "closed after " + (int)(DateTime.Now - t0).TotalMilliseconds + " ms",
                     new System.Text.UTF8Encoding(true));
                 return;
             }
@@ -162,10 +162,10 @@ namespace EldaBex
             }
             try
             {
-                AppSettings st0 = Store.LoadSettings();
+                AppSettings settings = Store.LoadSettings();
                 // The splash is only shown for a plain start, and is skipped when a file was
                 // passed on the command line.
-                if (path == null && st0.ShowSplash)
+                if (path == null && settings.ShowSplash)
                 {
                     // Failures here are swallowed so the main window still opens.
                     try { using (var sp = new SplashForm()) { sp.ShowDialog(); } }
@@ -244,11 +244,11 @@ namespace EldaBex
             string file = null;
             if (args.Length > 2 && !args[2].StartsWith("--") && !args[2].Contains("=")) file = args[2];
             MainForm f = new MainForm(file);
-            var prep2 = new System.Windows.Forms.Timer();
-            prep2.Interval = 300;
-            prep2.Tick += delegate
+            var prep = new System.Windows.Forms.Timer();
+            prep.Interval = 300;
+            prep.Tick += delegate
             {
-                prep2.Stop();
+                prep.Stop();
                 ApplyShotState(f, args);
             };
 
@@ -287,7 +287,7 @@ namespace EldaBex
                 f.ExitApp();
             };
             f.Shown += delegate {
-                prep2.Start();
+                prep.Start();
                 t.Start();
                 // 1.5 秒后收缩侧边栏（用于截图验证）
                 foreach (string a in args)
@@ -622,11 +622,11 @@ namespace EldaBex
                 else if (which == "study") { StudyForm.PreviewMode = true; dlg = new StudyForm(); }
                 else if (which == "fortune")
                 {
-                    AppSettings fs = Store.LoadSettings();
+                    AppSettings fortuneSettings = Store.LoadSettings();
                     // "birth=..." overrides only the in-memory birthday. The rest of the settings
                     // come from the store.
-                    if (args.Length > 3 && args[3].StartsWith("birth=")) fs.Birthday = args[3].Substring(6);
-                    dlg = new FortuneForm(fs);
+                    if (args.Length > 3 && args[3].StartsWith("birth=")) fortuneSettings.Birthday = args[3].Substring(6);
+                    dlg = new FortuneForm(fortuneSettings);
                 }
                 else if (which == "alarm") dlg = new AlarmSetupForm(Store.LoadSettings());
                 else if (which == "folderlist") dlg = new FolderListForm(Paths.DefaultWebDir(), null);
@@ -666,10 +666,10 @@ namespace EldaBex
             };
             dlg.Shown += delegate {
                 try { System.IO.File.WriteAllText(outPath + ".log", "shown " + dlg.Size); } catch { }
-                var ff = dlg as FortuneForm;
+                var fortune = dlg as FortuneForm;
                 // The off-screen capture needs this frame already drawn. PreviewDraw renders it
                 // now instead of waiting for OnPaint.
-                if (ff != null) ff.PreviewDraw();     // 离屏截图要求当帧重绘，不依赖 OnPaint
+                if (fortune != null) fortune.PreviewDraw();     // 离屏截图要求当帧重绘，不依赖 OnPaint
                 t.Start();
             };
             try { System.Windows.Forms.Application.Run(dlg); }
@@ -684,77 +684,77 @@ namespace EldaBex
             // gives a different result than the reverse.
             for (int k = 3; k < args.Length; k++)
             {
-                string a2 = args[k];
-                if (a2 == "disguise") f.SetDisguise(true);
-                else if (a2 == "minimal") f.SetMinimal(true);
-                else if (a2 == "welcome") f.ShowWelcome();
-                else if (a2 == "full") f.SetCompact(false);
-                else if (a2.StartsWith("pagedown="))
+                string opt = args[k];
+                if (opt == "disguise") f.SetDisguise(true);
+                else if (opt == "minimal") f.SetMinimal(true);
+                else if (opt == "welcome") f.ShowWelcome();
+                else if (opt == "full") f.SetCompact(false);
+                else if (opt.StartsWith("pagedown="))
                 {
                     // A bad or missing number leaves n at 0 and no page turns. A negative n also
                     // does nothing, because the loop never runs.
-                    int n = 0; int.TryParse(a2.Substring(9), out n);
+                    int n = 0; int.TryParse(opt.Substring(9), out n);
                     for (int i = 0; i < n; i++) f.PageNext();
                 }
-                else if (a2.StartsWith("fontadd="))
+                else if (opt.StartsWith("fontadd="))
                 {
-                    int add = 0; int.TryParse(a2.Substring(8), out add);
+                    int add = 0; int.TryParse(opt.Substring(8), out add);
                     f.ZoomFont(add);
                 }
-                else if (a2 == "bookmark") f.AddBookmark();
-                else if (a2.StartsWith("wheel="))
+                else if (opt == "bookmark") f.AddBookmark();
+                else if (opt.StartsWith("wheel="))
                 {
-                    int n = 0; int.TryParse(a2.Substring(6), out n);
+                    int n = 0; int.TryParse(opt.Substring(6), out n);
                     var center = f.PointToScreen(new System.Drawing.Point(f.textHost.Left + 40, f.textHost.Top + 40));
                     // Posts WM_MOUSEWHEEL (0x020A) n times. The high word of wParam is the signed
                     // wheel delta: 0xFF88 is -120, one notch down. lParam packs the screen point
                     // as Y in the high word and X in the low word, so the event lands inside the
                     // text area, 40 px in from its top-left corner.
                     for (int i = 0; i < n; i++)
-                        Native.PostMessage(f.Handle, 0x020A, (IntPtr)unchecked((int)0xFF880000), (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
+                        Native.PostMessage(f.Handle, Win.WM_MOUSEWHEEL, (IntPtr)unchecked((int)0xFF880000), (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
                 } // -120 × k → 下滚 k 格
-                else if (a2.StartsWith("panel="))
+                else if (opt.StartsWith("panel="))
                 {
-                    int p = 0; int.TryParse(a2.Substring(6), out p);
+                    int p = 0; int.TryParse(opt.Substring(6), out p);
                     f.ExpandForPanel(p);
                 }
-                else if (a2.StartsWith("search="))
+                else if (opt.StartsWith("search="))
                 {
                     f.ExpandForPanel(2);
-                    f.searchBox.Text = a2.Substring(7);
-                    f.RunSearch(a2.Substring(7), false);
+                    f.searchBox.Text = opt.Substring(7);
+                    f.RunSearch(opt.Substring(7), false);
                 }
-                else if (a2.StartsWith("label=")) f.lblBook.Text = a2.Substring(6);
-                else if (a2 == "hidelabel") f.lblBook.Visible = false;
-                else if (a2 == "transparent") { f.S.TransparentBg = true; f.ApplySettings(); }
-                else if (a2 == "resize") f.ToggleResizeMode();
-                else if (a2.StartsWith("size="))
+                else if (opt.StartsWith("label=")) f.lblBook.Text = opt.Substring(6);
+                else if (opt == "hidelabel") f.lblBook.Visible = false;
+                else if (opt == "transparent") { f.S.TransparentBg = true; f.ApplySettings(); }
+                else if (opt == "resize") f.ToggleResizeMode();
+                else if (opt.StartsWith("size="))
                 {
                     // Accepts forms like "640x360" or "640×360". Anything that doesn't split into
                     // exactly two integers is silently ignored.
-                    string[] wh = a2.Substring(5).ToLowerInvariant().Replace("×", "x").Split('x');
+                    string[] wh = opt.Substring(5).ToLowerInvariant().Replace("×", "x").Split('x');
                     int w, h;
                     if (wh.Length == 2 && int.TryParse(wh[0], out w) && int.TryParse(wh[1], out h))
                         f.ApplyCompactSize(w, h);
                 }
-                else if (a2 == "capture") { f.S.CaptureProtect = true; f.ApplyStealth(); }
-                else if (a2 == "captureoff") { f.S.CaptureProtect = false; f.ApplyStealth(); }
-                else if (a2 == "hidetaskbar") f.ToggleHideTaskbar();
-                else if (a2.StartsWith("wheelup="))
+                else if (opt == "capture") { f.S.CaptureProtect = true; f.ApplyStealth(); }
+                else if (opt == "captureoff") { f.S.CaptureProtect = false; f.ApplyStealth(); }
+                else if (opt == "hidetaskbar") f.ToggleHideTaskbar();
+                else if (opt.StartsWith("wheelup="))
                 {
-                    int n = 0; int.TryParse(a2.Substring(8), out n);
+                    int n = 0; int.TryParse(opt.Substring(8), out n);
                     var center = f.PointToScreen(new System.Drawing.Point(f.textHost.Left + 40, f.textHost.Top + 40));
-                    // Same message as "wheel=". 7864320 is 0x00780000, a high word of +120, so
+                    // Same message as "wheel=". 0x00780000 has a high word of +120, so
                     // each post is one notch up.
                     for (int i = 0; i < n; i++)
-                        Native.PostMessage(f.Handle, 0x020A, (IntPtr)7864320, (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
+                        Native.PostMessage(f.Handle, Win.WM_MOUSEWHEEL, (IntPtr)0x00780000, (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
                 }
-                else if (a2.StartsWith("mode="))
+                else if (opt.StartsWith("mode="))
                 {
-                    int m = 0; int.TryParse(a2.Substring(5), out m);
+                    int m = 0; int.TryParse(opt.Substring(5), out m);
                     f.SetWheelMode(m);
                 }
-                else if (a2 == "wheelraw")
+                else if (opt == "wheelraw")
                 {
                     var center = f.PointToScreen(new System.Drawing.Point(f.textHost.Left + 40, f.textHost.Top + 40));
                     // Always three downward notches. 0xFF880000L is built from a long rather than
@@ -762,24 +762,24 @@ namespace EldaBex
                     // this switch exercise how the receiver reads the delta. A 32-bit IntPtr can't
                     // hold that long, so there it is the int.
                     for (int i = 0; i < 3; i++)
-                        Native.PostMessage(f.Handle, 0x020A, (IntPtr)(IntPtr.Size == 8 ? 0xFF880000L : unchecked((int)0xFF880000)), (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
+                        Native.PostMessage(f.Handle, Win.WM_MOUSEWHEEL, (IntPtr)(IntPtr.Size == 8 ? 0xFF880000L : unchecked((int)0xFF880000)), (IntPtr)((center.Y << 16) | (center.X & 0xFFFF)));
                 }
-                else if (a2.StartsWith("bg="))
+                else if (opt.StartsWith("bg="))
                 {
-                    f.S.CustomBg = ParseArgb(a2.Substring(3));
+                    f.S.CustomBg = ParseArgb(opt.Substring(3));
                     f.S.CustomColors = true;
                     f.ApplySettings();
                 }
-                else if (a2.StartsWith("fg="))
+                else if (opt.StartsWith("fg="))
                 {
-                    f.S.CustomFg = ParseArgb(a2.Substring(3));
+                    f.S.CustomFg = ParseArgb(opt.Substring(3));
                     f.S.CustomColors = true;
                     f.ApplySettings();
                 }
-                else if (a2.StartsWith("theme=")) f.SetTheme(a2.Substring(6));
-                else if (a2.StartsWith("scroll="))
+                else if (opt.StartsWith("theme=")) f.SetTheme(opt.Substring(6));
+                else if (opt.StartsWith("scroll="))
                 {
-                    double pct = 0; double.TryParse(a2.Substring(7), out pct);
+                    double pct = 0; double.TryParse(opt.Substring(7), out pct);
                     // The percentage is applied to the text length and truncated toward zero. For
                     // example, length 20000 with scroll=37.5 gives index 7500. The value is parsed
                     // with the current culture, so "37,5" may be the accepted form on some

@@ -80,10 +80,10 @@ namespace EldaBex
                 string paged = "第一章 测试 (第1/2页)\r\n内容一\r\n第一章 测试 (第2/2页)\r\n内容二\r\n第二章 结束\r\n内容三";
                 // The two "(第n/2页)" lines are pages of one chapter. They must merge into one
                 // entry, leaving 2 chapters in total.
-                List<Chapter> pc = TextTools.ParseChapters(paged);
-                ok("目录：分页标题去重合并", pc.Count == 2);
+                List<Chapter> pagedChs = TextTools.ParseChapters(paged);
+                ok("目录：分页标题去重合并", pagedChs.Count == 2);
                 // The page marker must be stripped from the merged title, trailing space included.
-                ok("目录：分页标记已清理", pc.Count > 0 && pc[0].Title == "第一章 测试" && pc[0].Title.IndexOf("页") < 0);
+                ok("目录：分页标记已清理", pagedChs.Count > 0 && pagedChs[0].Title == "第一章 测试" && pagedChs[0].Title.IndexOf("页") < 0);
 
                 // 网页 → TXT 转换
                 string exPage = "<html><head><title>书名_第1章 测试</title></head>" +
@@ -235,9 +235,9 @@ namespace EldaBex
 
                 // 抽签逻辑
                 ok("抽签：七级权重合计 = 1000", FortuneLogic.TotalWeight == 1000);
-                string bd; int bm, bdNum;
-                ok("抽签：生日 11-04 解析", FortuneLogic.TryParseBirthday("11-04", out bd, out bm, out bdNum)
-                   && bd == "11-04" && bm == 11 && bdNum == 4);
+                string birthText; int birthMonth, birthDay;
+                ok("抽签：生日 11-04 解析", FortuneLogic.TryParseBirthday("11-04", out birthText, out birthMonth, out birthDay)
+                   && birthText == "11-04" && birthMonth == 11 && birthDay == 4);
                 // Covers sign boundaries: 3-21 is the first day of Aries and 12-22 the first day
                 // of Capricorn.
                 ok("抽签：星座边界", FortuneLogic.ZodiacName(11, 4) == "天蝎座"
@@ -276,17 +276,17 @@ namespace EldaBex
                 // detect the encoding from the bytes alone.
                 Encoding gbk = Encoding.GetEncoding(936);
                 File.WriteAllBytes(gbkFile, gbk.GetBytes("第一章 测试\r\n你好，世界。"));
-                Encoding e1; string bom1;
-                string gbkTxt = TextTools.ReadText(gbkFile, null, out e1, out bom1);
+                Encoding usedEnc; string readError;
+                string gbkTxt = TextTools.ReadText(gbkFile, null, out usedEnc, out readError);
                 // Both 936 and 54936 (GB18030, a superset of GBK) are accepted, because either
                 // decodes this text correctly.
-                ok("编码识别：GBK 正确解码", gbkTxt.IndexOf("你好，世界") >= 0 && (e1.CodePage == 936 || e1.CodePage == 54936));
+                ok("编码识别：GBK 正确解码", gbkTxt.IndexOf("你好，世界") >= 0 && (usedEnc.CodePage == 936 || usedEnc.CodePage == 54936));
                 string u8File = Path.Combine(tmp, "u8.txt");
                 // UTF8Encoding(true) writes a BOM, so this checks the BOM path. Plain UTF-8
                 // without a BOM is not covered here.
                 File.WriteAllText(u8File, "第一章 测试\r\n你好，世界。", new UTF8Encoding(true));
-                string u8Txt = TextTools.ReadText(u8File, null, out e1, out bom1);
-                ok("编码识别：UTF-8 BOM 正确解码", u8Txt.IndexOf("你好，世界") >= 0 && e1.CodePage == 65001);
+                string u8Txt = TextTools.ReadText(u8File, null, out usedEnc, out readError);
+                ok("编码识别：UTF-8 BOM 正确解码", u8Txt.IndexOf("你好，世界") >= 0 && usedEnc.CodePage == 65001);
 
                 // 大文件耗时统计
                 StringBuilder big = new StringBuilder();
@@ -309,9 +309,9 @@ namespace EldaBex
                 string setPath = Path.Combine(tmp, "settings.xml");
                 XmlSerializer sx = new XmlSerializer(typeof(AppSettings));
                 using (FileStream sfw = File.Create(setPath)) sx.Serialize(sfw, s);
-                AppSettings sb2;
-                using (FileStream sfr = File.OpenRead(setPath)) sb2 = (AppSettings)sx.Deserialize(sfr);
-                ok("设置：XML 保存 / 读取一致", sb2.Theme == "paper" && Math.Abs(sb2.FontSize - 21f) < 0.01 && sb2.BossHotkey == "Ctrl+Shift+F12");
+                AppSettings s2;
+                using (FileStream sfr = File.OpenRead(setPath)) s2 = (AppSettings)sx.Deserialize(sfr);
+                ok("设置：XML 保存 / 读取一致", s2.Theme == "paper" && Math.Abs(s2.FontSize - 21f) < 0.01 && s2.BossHotkey == "Ctrl+Shift+F12");
 
                 // 书架往返
                 LibraryData lb = new LibraryData();
@@ -339,8 +339,7 @@ namespace EldaBex
 
                 // 全局快捷键解析
                 int mod; Keys key;
-                // A modifier value of 0x1 is the Win32 MOD_ALT flag.
-                ok("快捷键：Alt+W 解析", Hotkeys.TryParse("Alt+W", out mod, out key) && mod == 0x1 && key == Keys.W);
+                ok("快捷键：Alt+W 解析", Hotkeys.TryParse("Alt+W", out mod, out key) && mod == Win.MOD_ALT && key == Keys.W);
                 // A key with no modifier is refused, so a global hotkey can never capture a plain
                 // letter.
                 ok("快捷键：无修饰键无效", !Hotkeys.TryParse("W", out mod, out key));
@@ -357,8 +356,8 @@ namespace EldaBex
                 {
                     DateTime t0 = DateTime.Now;
                     Encoding enc;
-                    string bom;
-                    string bodyX = TextTools.ReadText(args[2], null, out enc, out bom);
+                    string error;
+                    string bodyX = TextTools.ReadText(args[2], null, out enc, out error);
                     List<Chapter> chsX = TextTools.ParseChapters(bodyX);
                     int wX = TextTools.CountWords(bodyX, 0, bodyX.Length);
                     double msX = (DateTime.Now - t0).TotalMilliseconds;
