@@ -34,7 +34,7 @@ namespace EldaBex
         public static ContextMenuStrip Create()
         {
             var p = Palette.Current;
-            var cm = new ContextMenuStrip
+            return new ContextMenuStrip
             {
                 Renderer = new ThemedMenuRenderer(),
                 BackColor = p.Panel,
@@ -44,7 +44,6 @@ namespace EldaBex
                 ShowCheckMargin = false,
                 Padding = new Padding(2, 4, 2, 4)
             };
-            return cm;
         }
 
         public static ToolStripMenuItem Item(string text, Keys shortcut, EventHandler onClick = null)

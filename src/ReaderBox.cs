@@ -30,8 +30,7 @@ namespace EldaBex
 
         protected override void WndProc(ref Message m)
         {
-            const int WM_MOUSEWHEEL = 0x020A;
-            if (m.Msg == WM_MOUSEWHEEL)
+            if (m.Msg == Win.WM_MOUSEWHEEL)
             {
                 // The wheel delta is the signed high word of WParam; one notch is usually 120.
                 int delta = (short)(((long)m.WParam >> 16) & 0xffff);

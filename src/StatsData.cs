@@ -47,12 +47,12 @@ namespace EldaBex
             {
                 DateTime day = DateTime.Today;
                 int n = 0;
-                while (Read(day)) { n++; day = day.AddDays(-1); }
+                while (WasRead(day)) { n++; day = day.AddDays(-1); }
                 return n;
             }
         }
 
-        bool Read(DateTime day)
+        bool WasRead(DateTime day)
         {
             DayStat d = Find(day);
             return d != null && (d.Seconds > 0 || d.Chars > 0);

@@ -39,10 +39,10 @@ namespace EldaBex
 
         private static void ApplyLineSpacing(ReaderBox rtb, AppSettings s, bool compact)
         {
-            int keep = 0;
+            int firstVisible = 0;
             // Remembers the first visible character, because SelectAll below would otherwise lose
             // the reading position.
-            try { keep = rtb.GetCharIndexFromPosition(new Point(2, 2)); } catch { }
+            try { firstVisible = rtb.GetCharIndexFromPosition(new Point(2, 2)); } catch { }
 
             var pf = new Native.PARAFORMAT2();
             pf.cbSize = Marshal.SizeOf(typeof(Native.PARAFORMAT2));
@@ -50,12 +50,12 @@ namespace EldaBex
             pf.dwMask = Native.PFM_LINESPACING | Native.PFM_SPACEAFTER;
             // Rule 4 makes dyLineSpacing an exact height in twips, also below single spacing.
             pf.bLineSpacingRule = 4;
-            int lines = compact ? s.CompactLineSpacing : s.LineSpacing;
-            if (lines <= 0) lines = 100;
+            int spacingPercent = compact ? s.CompactLineSpacing : s.LineSpacing;
+            if (spacingPercent <= 0) spacingPercent = 100;
             int after = compact ? s.CompactParagraphSpacing : s.ParagraphSpacing;
             // Height is the font size in points × 20 twips × the percentage. Example: 17 pt at
             // 150% gives 510 twips. It is never below 1.
-            pf.dyLineSpacing = Math.Max(1, (int)Math.Round(rtb.Font.SizeInPoints * 20 * (lines / 100f)));
+            pf.dyLineSpacing = Math.Max(1, (int)Math.Round(rtb.Font.SizeInPoints * 20 * (spacingPercent / 100f)));
             // Paragraph spacing is given in units of 15 twips. Example: 4 gives 60 twips, which is
             // 3 points.
             pf.dySpaceAfter = after * 15;
@@ -68,7 +68,7 @@ namespace EldaBex
                 Native.SendMessage(rtb.Handle, Native.EM_SETPARAFORMAT, 0, ref pf);
                 // Restores the caret near the remembered character, clamped to the text. Empty
                 // text gives 0.
-                rtb.Select(Math.Min(keep, Math.Max(0, rtb.TextLength - 1)), 0);
+                rtb.Select(Math.Min(firstVisible, Math.Max(0, rtb.TextLength - 1)), 0);
             }
             finally { rtb.ResumeLayout(); }
         }

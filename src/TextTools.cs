@@ -27,8 +27,7 @@ namespace EldaBex
         public static string CleanChapterTitle(string title)
         {
             if (title == null) return "";
-            string cleaned = PageSuffixRe.Replace(title, "").Trim();
-            return cleaned;
+            return PageSuffixRe.Replace(title, "").Trim();
         }
 
         /// <summary>章节名的规范化键：仅用于「的确相同」的判等（去掉其中的空白）。</summary>
@@ -115,7 +114,7 @@ namespace EldaBex
         /// 否则拉丁扩展/希腊/西里尔/希伯来/阿拉伯/泰文字符占非 ASCII 字符 ≥30% 时判为误读。</summary>
         private static bool LooksLikeGbkMisread(string text)
         {
-            int hanBefore = 0, latinAfter = 0, nonAscii = 0;
+            int cjkCount = 0, latinCount = 0, nonAscii = 0;
             foreach (char ch in text)
             {
                 if (ch < 0x80) continue;
@@ -124,20 +123,20 @@ namespace EldaBex
                     (ch >= 0x3000 && ch <= 0x303F) || (ch >= 0xFF00 && ch <= 0xFFEF) ||
                     (ch >= 0x3040 && ch <= 0x30FF) || (ch >= 0xAC00 && ch <= 0xD7AF))
                 {
-                    hanBefore++;
+                    cjkCount++;
                 }
                 else if ((ch >= 0xC0 && ch <= 0x24F) || (ch >= 0x370 && ch <= 0x3FF) ||
                          (ch >= 0x400 && ch <= 0x5FF) || (ch >= 0x590 && ch <= 0x6FF) ||
                          (ch >= 0xE00 && ch <= 0xEFF))
                 {
-                    latinAfter++;
+                    latinCount++;
                 }
             }
             if (nonAscii < 4) return false;       // 非 ASCII 字符太少，证据不足
-            if (hanBefore == 0 && latinAfter > 0) return true; // 无任何 CJK 字符却有拉丁扩展等字符，几乎必是乱码
+            if (cjkCount == 0 && latinCount > 0) return true; // 无任何 CJK 字符却有拉丁扩展等字符，几乎必是乱码
             // Integer percentage: 3 Latin-range chars out of 10 non-ASCII gives 30 and counts as a
             // misread; 2 out of 10 gives 20 and does not.
-            return (latinAfter * 100) / nonAscii >= 30;          // UTF-8 中文正文：拉丁占比远低于 30%
+            return (latinCount * 100) / nonAscii >= 30;          // UTF-8 中文正文：拉丁占比远低于 30%
         }
 
         /// <summary>高兼容读取文本文件：自动探测编码（可用 forced 强制指定），剥离 BOM，统一换行。</summary>
@@ -160,8 +159,7 @@ namespace EldaBex
                 else if (data.Length >= 4 && data[0] == 0xFF && data[1] == 0xFE && data[2] == 0x00 && data[3] == 0x00) skip = 4;
                 else if (data.Length >= 2 && ((data[0] == 0xFF && data[1] == 0xFE) || (data[0] == 0xFE && data[1] == 0xFF))) skip = 2; // UTF-16 LE/BE BOM（UTF-32 BOM：FF FE 00 00 → 4 字节）
 
-                string text = enc.GetString(data, skip, data.Length - skip);
-                return NormalizeNewlines(text);
+                return NormalizeNewlines(enc.GetString(data, skip, data.Length - skip));
             }
             catch (Exception ex)
             {
@@ -224,14 +222,14 @@ namespace EldaBex
                         }
                         if (!skip)
                         {
-                            int tstart = pos;
+                            int titleStart = pos;
                             // Start points past leading spaces, tabs and ideographic spaces, so it
                             // lands on the title text; unlike the Trim above, this does not skip
                             // U+FEFF.
-                            for (int j = 0; j < raw.Length && (raw[j] == ' ' || raw[j] == '\t' || raw[j] == '\u3000'); j++) tstart++;
+                            for (int j = 0; j < raw.Length && (raw[j] == ' ' || raw[j] == '\t' || raw[j] == '\u3000'); j++) titleStart++;
                             var ch = new Chapter();
                             ch.Title = title;
-                            ch.Start = tstart;
+                            ch.Start = titleStart;
                             all.Add(ch);
                         }
                     }

@@ -129,24 +129,24 @@ namespace EldaBex
 
             var card4 = AddCard(20, 444, 480, 106, "04", "抓取设置");
             AddHint(card4, 16, 36, 448, "网站慢就调大间隔；失败会自动重试");
-            var dlay = UI.Text("章节间隔", 9f, p.Muted, false);
-            dlay.BackColor = p.Panel;
-            dlay.SetBounds(16, 62, 70, 22);
-            card4.Controls.Add(dlay);
+            var delayLabel = UI.Text("章节间隔", 9f, p.Muted, false);
+            delayLabel.BackColor = p.Panel;
+            delayLabel.SetBounds(16, 62, 70, 22);
+            card4.Controls.Add(delayLabel);
             txtDelay = AddInput(card4, 92, 56, 54, 32, (S.WebDelayMs / 1000.0).ToString("0.#"));
-            var ds = UI.Text("秒", 9f, p.Muted, false);
-            ds.BackColor = p.Panel;
-            ds.SetBounds(152, 62, 20, 22);
-            card4.Controls.Add(ds);
-            var rtl = UI.Text("失败重试", 9f, p.Muted, false);
-            rtl.BackColor = p.Panel;
-            rtl.SetBounds(200, 62, 70, 22);
-            card4.Controls.Add(rtl);
+            var secondsLabel = UI.Text("秒", 9f, p.Muted, false);
+            secondsLabel.BackColor = p.Panel;
+            secondsLabel.SetBounds(152, 62, 20, 22);
+            card4.Controls.Add(secondsLabel);
+            var retriesLabel = UI.Text("失败重试", 9f, p.Muted, false);
+            retriesLabel.BackColor = p.Panel;
+            retriesLabel.SetBounds(200, 62, 70, 22);
+            card4.Controls.Add(retriesLabel);
             txtRetries = AddInput(card4, 274, 56, 54, 32, S.WebRetries.ToString());
-            var rn = UI.Text("次", 9f, p.Muted, false);
-            rn.BackColor = p.Panel;
-            rn.SetBounds(334, 62, 20, 22);
-            card4.Controls.Add(rn);
+            var timesLabel = UI.Text("次", 9f, p.Muted, false);
+            timesLabel.BackColor = p.Panel;
+            timesLabel.SetBounds(334, 62, 20, 22);
+            card4.Controls.Add(timesLabel);
 
             btnStart = MakeButton("开始转换", 128, 40);
             btnStart.Accent = true;
@@ -426,7 +426,7 @@ namespace EldaBex
             AppendLog("开始转换");
             AppendLog(mode == 0 ? "模式：单页" : (mode == 1 ? "模式：整本" : "模式：连续"));
 
-            var o = new WebOptions
+            var options = new WebOptions
             {
                 Url = url,
                 OutDir = outDir,
@@ -457,10 +457,9 @@ namespace EldaBex
             // Finish through SafeUi on the UI thread.
             Task.Run(async delegate
             {
-                WebResult res = null;
                 try
                 {
-                    res = await conv.RunAsync(o, token, progress, AppendLog);
+                    var res = await conv.RunAsync(options, token, progress, AppendLog);
                     SafeUi(() => Finish(true, res, null, null));
                 }
                 catch (OperationCanceledException)
@@ -537,8 +536,8 @@ namespace EldaBex
                 return;
             }
             bar.Value = 0;
-            SetState("转换失败", error == null ? "未知错误" : error, false);
-            AppendLog("失败：" + (error == null ? "未知错误" : error));
+            SetState("转换失败", error ?? "未知错误", false);
+            AppendLog("失败：" + (error ?? "未知错误"));
         }
 
         private void OpenLast()

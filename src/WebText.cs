@@ -255,10 +255,10 @@ namespace EldaBex
         {
             var title = CleanTitle(FirstTagText(html, "title"));
             if (title.Length == 0) title = ExtractTitle(html);
-            var ci = ChapterTitleRe.Match(title).Index;
-            // The part from the chapter heading onward is cut off. ci must be above 1, so a
+            var headingAt = ChapterTitleRe.Match(title).Index;
+            // The part from the chapter heading onward is cut off. headingAt must be above 1, so a
             // heading at position 0 or 1 leaves the title whole rather than empty.
-            if (ci > 1) title = title.Substring(0, ci);
+            if (headingAt > 1) title = title.Substring(0, headingAt);
             title = title.Trim(new[] { ' ', '-', '_', '|', '—', '·', ':', '：', '/', '\\' });
             title = Regex.Replace(title, "\\s*(最新章节|全文阅读|无弹窗|笔趣阁|小说网|文学网|顶点小说|章节列表).*$", "").Trim();
             return title.Length > 0 ? title : "网页转TXT";
@@ -454,13 +454,13 @@ namespace EldaBex
         /// <summary>页面像站点推广或「请关闭阅读模式」提示，而不是章节正文。</summary>
         public static bool IsLikelyAdOnly(string html, string text)
         {
-            var h = html == null ? "" : html;
-            var t = text == null ? "" : text;
-            var prose = 0;
-            foreach (var ch in t) if (ch == '。' || ch == '！' || ch == '？' || ch == '，' || ch == '；' || ch == '：') prose++;
+            var h = html ?? "";
+            var t = text ?? "";
+            var punct = 0;
+            foreach (var ch in t) if (ch == '。' || ch == '！' || ch == '？' || ch == '，' || ch == '；' || ch == '：') punct++;
             // A text of 200 or more characters with at least two CJK punctuation marks is always
             // kept as a chapter, even when the HTML has reader-mode warnings.
-            if (t.Length >= 200 && prose >= 2) return false;
+            if (t.Length >= 200 && punct >= 2) return false;
             if (h.IndexOf("请关闭浏览器阅读模式", StringComparison.Ordinal) >= 0
                 || h.IndexOf("请勿开启浏览器阅读模式", StringComparison.Ordinal) >= 0
                 || h.IndexOf("章节内容缺失", StringComparison.Ordinal) >= 0)
@@ -471,8 +471,8 @@ namespace EldaBex
                 || t.IndexOf("本站所有内容", StringComparison.Ordinal) >= 0;
             // Site tail words count as ad-only only when the text has no sentence punctuation at
             // all.
-            if (siteTail && prose == 0) return true;
-            if (prose == 0 && (t.IndexOf("全文阅读", StringComparison.Ordinal) >= 0
+            if (siteTail && punct == 0) return true;
+            if (punct == 0 && (t.IndexOf("全文阅读", StringComparison.Ordinal) >= 0
                 || t.IndexOf("gltxt", StringComparison.OrdinalIgnoreCase) >= 0
                 || t.IndexOf("TXT下载", StringComparison.OrdinalIgnoreCase) >= 0))
                 return true;
@@ -533,8 +533,8 @@ namespace EldaBex
         private static int ChapterNumber(string text)
         {
             if (string.IsNullOrEmpty(text)) return 0;
-            var n = Regex.Replace(text, "\\s+", "");
-            var m = Regex.Match(n, "第([0-9０-９]+)[章节回话話]");
+            var flat = Regex.Replace(text, "\\s+", "");
+            var m = Regex.Match(flat, "第([0-9０-９]+)[章节回话話]");
             if (m.Success) {
                 var d = "";
                 foreach (var ch in m.Groups[1].Value) {
@@ -546,7 +546,7 @@ namespace EldaBex
                 int v;
                 if (int.TryParse(d, out v)) return v;
             }
-            m = Regex.Match(n, "第([零〇一二两三四五六七八九十百千万]+)[章节回话話]");
+            m = Regex.Match(flat, "第([零〇一二两三四五六七八九十百千万]+)[章节回话話]");
             if (!m.Success) return 0;
             return ChineseNumber(m.Groups[1].Value);
         }
@@ -602,9 +602,9 @@ namespace EldaBex
                 // index_N/page_N/list_N/chapter_N.html, so page number bars in the text are
                 // ignored, and only when N is past the page being read, so the bar's first or
                 // current page is not taken for the next one.
-                var num = Regex.Match(href, pageRe);
-                if (!pageLabel && !num.Success) continue;
-                if (!pageLabel && here.Success && long.Parse(num.Groups[1].Value) <= long.Parse(here.Groups[1].Value)) continue;
+                var hrefPage = Regex.Match(href, pageRe);
+                if (!pageLabel && !hrefPage.Success) continue;
+                if (!pageLabel && here.Success && long.Parse(hrefPage.Groups[1].Value) <= long.Parse(here.Groups[1].Value)) continue;
                 return Resolve(baseUrl, href);
             }
             return null;
@@ -648,9 +648,9 @@ namespace EldaBex
         private static bool SameChapterStem(string a, string b)
         {
             try {
-                var sa = Regex.Replace(new Uri(a).AbsolutePath, "(?:_\\d+)?\\.html?$", "", RegexOptions.IgnoreCase);
-                var sb = Regex.Replace(new Uri(b).AbsolutePath, "(?:_\\d+)?\\.html?$", "", RegexOptions.IgnoreCase);
-                return string.Equals(sa, sb, StringComparison.OrdinalIgnoreCase);
+                var stemA = Regex.Replace(new Uri(a).AbsolutePath, "(?:_\\d+)?\\.html?$", "", RegexOptions.IgnoreCase);
+                var stemB = Regex.Replace(new Uri(b).AbsolutePath, "(?:_\\d+)?\\.html?$", "", RegexOptions.IgnoreCase);
+                return string.Equals(stemA, stemB, StringComparison.OrdinalIgnoreCase);
             } catch {
                 return false;
             }
