@@ -27,11 +27,11 @@ namespace EldaBex
             this.KeyPreview = true;
             this.Cursor = Cursors.Default;
 
-            var wa = Screen.PrimaryScreen.WorkingArea;
+            var workArea = Screen.PrimaryScreen.WorkingArea;
             // This is computed after ClientSize is set. With no border, Width and Height match it,
             // so the popup sits 24 px inside the bottom-right of the primary working area, clear
             // of the taskbar.
-            this.Location = new Point(wa.Right - this.Width - 24, wa.Bottom - this.Height - 24);
+            this.Location = new Point(workArea.Right - this.Width - 24, workArea.Bottom - this.Height - 24);
 
             var kicker = UI.Text("闹钟", 9f, Palette.Current.Accent, true);
             kicker.Location = new Point(22, 16);
@@ -72,14 +72,14 @@ namespace EldaBex
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 using (var p = new Pen(Palette.Current.Border))
                     e.Graphics.DrawRectangle(p, 0, 0, this.Width - 1, this.Height - 1);
-                using (var a = new SolidBrush(Palette.Current.Accent))
-                    e.Graphics.FillRectangle(a, 0, 0, 3, this.Height);
+                using (var accent = new SolidBrush(Palette.Current.Accent))
+                    e.Graphics.FillRectangle(accent, 0, 0, 3, this.Height);
             };
             this.MouseDown += (s, e) =>
             {
                 if (e.Button != MouseButtons.Left) return;
                 Native.ReleaseCapture();
-                Native.SendMessage(this.Handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+                Native.SendMessage(this.Handle, Win.WM_NCLBUTTONDOWN, (IntPtr)Win.HTCAPTION, IntPtr.Zero);
             };
             this.KeyDown += (s, e) =>
             {
@@ -207,7 +207,7 @@ namespace EldaBex
                 if (owner != null && !owner.IsDisposed) handle = owner.Handle;
             }
             Native.ReleaseCapture();
-            Native.SendMessage(handle, 0xA1, (IntPtr)2, IntPtr.Zero);
+            Native.SendMessage(handle, Win.WM_NCLBUTTONDOWN, (IntPtr)Win.HTCAPTION, IntPtr.Zero);
         }
 
         private void HeaderMouseMove(object sender, MouseEventArgs e)
@@ -231,7 +231,7 @@ namespace EldaBex
     public class AlarmSetupForm : ThemedDialog
     {
         public AppSettings Result;
-        private TextBox time, message;
+        private TextBox timeInput, messageInput;
         private CheckBox enabled;
         private Label hint;
 
@@ -244,29 +244,29 @@ namespace EldaBex
             var pal = Palette.Current;
             Content.BackColor = pal.Bg;
 
-            var tl = UI.Text("时间（24 小时制）", 9f, pal.Muted, false);
-            tl.Location = new Point(30, 20);
-            Content.Controls.Add(tl);
-            time = new TextBox();
-            time.BorderStyle = BorderStyle.FixedSingle;
-            time.BackColor = pal.Panel;
-            time.ForeColor = pal.Fg;
-            time.Font = new Font("微软雅黑", 11f, FontStyle.Regular, GraphicsUnit.Point);
-            time.Text = string.IsNullOrEmpty(Result.AlarmTime) ? "07:30" : Result.AlarmTime;
-            time.SetBounds(30, 44, 120, 30);
-            Content.Controls.Add(time);
+            var timeLabel = UI.Text("时间（24 小时制）", 9f, pal.Muted, false);
+            timeLabel.Location = new Point(30, 20);
+            Content.Controls.Add(timeLabel);
+            timeInput = new TextBox();
+            timeInput.BorderStyle = BorderStyle.FixedSingle;
+            timeInput.BackColor = pal.Panel;
+            timeInput.ForeColor = pal.Fg;
+            timeInput.Font = new Font("微软雅黑", 11f, FontStyle.Regular, GraphicsUnit.Point);
+            timeInput.Text = string.IsNullOrEmpty(Result.AlarmTime) ? "07:30" : Result.AlarmTime;
+            timeInput.SetBounds(30, 44, 120, 30);
+            Content.Controls.Add(timeInput);
 
-            var ml = UI.Text("提示文字", 9f, pal.Muted, false);
-            ml.Location = new Point(30, 88);
-            Content.Controls.Add(ml);
-            message = new TextBox();
-            message.BorderStyle = BorderStyle.FixedSingle;
-            message.BackColor = pal.Panel;
-            message.ForeColor = pal.Fg;
-            message.Font = new Font("微软雅黑", 9.5f, FontStyle.Regular);
-            message.Text = string.IsNullOrEmpty(Result.AlarmMessage) ? "时间到了，起来喝口水。" : Result.AlarmMessage;
-            message.SetBounds(30, 112, 370, 30);
-            Content.Controls.Add(message);
+            var messageLabel = UI.Text("提示文字", 9f, pal.Muted, false);
+            messageLabel.Location = new Point(30, 88);
+            Content.Controls.Add(messageLabel);
+            messageInput = new TextBox();
+            messageInput.BorderStyle = BorderStyle.FixedSingle;
+            messageInput.BackColor = pal.Panel;
+            messageInput.ForeColor = pal.Fg;
+            messageInput.Font = new Font("微软雅黑", 9.5f, FontStyle.Regular);
+            messageInput.Text = string.IsNullOrEmpty(Result.AlarmMessage) ? "时间到了，起来喝口水。" : Result.AlarmMessage;
+            messageInput.SetBounds(30, 112, 370, 30);
+            Content.Controls.Add(messageInput);
 
             enabled = new CheckBox();
             enabled.Text = "启用闹钟";
@@ -308,21 +308,21 @@ namespace EldaBex
             cancelBtn.Click += delegate { this.DialogResult = DialogResult.Cancel; this.Close(); };
             Content.Controls.Add(cancelBtn);
 
-            this.Shown += delegate { time.Focus(); time.SelectAll(); };
+            this.Shown += delegate { timeInput.Focus(); timeInput.SelectAll(); };
         }
 
         private void Save()
         {
             string normalized;
             // A bad time keeps the dialog open and turns the hint line into red error text.
-            if (!TryParseTime(time.Text, out normalized))
+            if (!TryParseTime(timeInput.Text, out normalized))
             {
                 hint.Text = "时间格式：07:30（24 小时制）";
                 hint.ForeColor = Color.FromArgb(200, 100, 90);
                 return;
             }
             Result.AlarmTime = normalized;
-            string msg = message.Text == null ? "" : message.Text.Trim();
+            string msg = messageInput.Text == null ? "" : messageInput.Text.Trim();
             Result.AlarmMessage = msg.Length == 0 ? "时间到了，起来喝口水。" : msg;
             Result.AlarmEnabled = enabled.Checked;
             this.DialogResult = DialogResult.OK;
@@ -447,10 +447,10 @@ namespace EldaBex
 
         public static BookRecord BuildRecord(string path)
         {
-            var r = new BookRecord();
-            r.Path = path;
-            r.Title = System.IO.Path.GetFileNameWithoutExtension(path);
-            try { r.Size = new System.IO.FileInfo(path).Length; } catch { }
+            var rec = new BookRecord();
+            rec.Path = path;
+            rec.Title = System.IO.Path.GetFileNameWithoutExtension(path);
+            try { rec.Size = new System.IO.FileInfo(path).Length; } catch { }
             try
             {
                 System.Text.Encoding enc;
@@ -461,17 +461,17 @@ namespace EldaBex
                 // added.
                 if (string.IsNullOrEmpty(note) && text.Length > 0)
                 {
-                    r.Chars = TextTools.CountVisibleChars(text);
-                    r.Words = TextTools.CountWords(text, 0, text.Length);
+                    rec.Chars = TextTools.CountVisibleChars(text);
+                    rec.Words = TextTools.CountWords(text, 0, text.Length);
                     var chapters = TextTools.ParseChapters(text);
-                    r.ChapterTitle = chapters.Count > 0 ? chapters[0].Title : "";
+                    rec.ChapterTitle = chapters.Count > 0 ? chapters[0].Title : "";
                 }
             }
             catch { }
-            r.Index = 0;
-            r.Percent = 0;
-            r.LastRead = DateTime.Now;
-            return r;
+            rec.Index = 0;
+            rec.Percent = 0;
+            rec.LastRead = DateTime.Now;
+            return rec;
         }
 
         private static string SafeName(string name)

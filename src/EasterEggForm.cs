@@ -41,15 +41,15 @@ namespace EldaBex
             var name = UI.Text("姓名：lornelia", 10.5f, p.Fg, false);
             name.Location = new Point(38, 168);
             Content.Controls.Add(name);
-            var dept2 = UI.Text("部门：夜间阅读部", 10.5f, p.Fg, false);
-            dept2.Location = new Point(38, 196);
-            Content.Controls.Add(dept2);
-            var num = UI.Text("工号：OBVELOR-001", 10.5f, p.Fg, false);
-            num.Location = new Point(38, 224);
-            Content.Controls.Add(num);
-            var st = UI.Text("在岗状态：正在摸鱼", 10.5f, p.Fg, false);
-            st.Location = new Point(38, 252);
-            Content.Controls.Add(st);
+            var deptLine = UI.Text("部门：夜间阅读部", 10.5f, p.Fg, false);
+            deptLine.Location = new Point(38, 196);
+            Content.Controls.Add(deptLine);
+            var idLine = UI.Text("工号：OBVELOR-001", 10.5f, p.Fg, false);
+            idLine.Location = new Point(38, 224);
+            Content.Controls.Add(idLine);
+            var stateLine = UI.Text("在岗状态：正在摸鱼", 10.5f, p.Fg, false);
+            stateLine.Location = new Point(38, 252);
+            Content.Controls.Add(stateLine);
 
             status = UI.Text("今天也请按时下班。", 9f, p.Muted, false);
             status.AutoSize = false;
@@ -80,7 +80,7 @@ namespace EldaBex
             int cx = 470, cy = 62, r = 28;
             // The glow is a faint ring 10 px wider than the disc on each side.
             using (var glow = new SolidBrush(UI.WithAlpha(p.Accent, 26))) e.Graphics.FillEllipse(glow, cx - r - 10, cy - r - 10, (r + 10) * 2, (r + 10) * 2);
-            using (var b = new SolidBrush(UI.WithAlpha(p.Accent, 150))) e.Graphics.FillEllipse(b, cx - r, cy - r, r * 2, r * 2);
+            using (var disc = new SolidBrush(UI.WithAlpha(p.Accent, 150))) e.Graphics.FillEllipse(disc, cx - r, cy - r, r * 2, r * 2);
             // A background-colored disc offset 12 px right and 6 px up cuts the disc into a
             // crescent. It must be drawn after the disc.
             using (var bg = new SolidBrush(p.Bg)) e.Graphics.FillEllipse(bg, cx - r + 12, cy - r - 6, r * 2, r * 2);

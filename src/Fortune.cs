@@ -126,18 +126,18 @@ namespace EldaBex
                 if (roll < Weights[i]) { index = i; break; }
                 roll -= Weights[i];
             }
-            FortuneResult r = new FortuneResult();
-            r.Index = index;
-            r.Level = Levels[index];
-            r.Good = Good[index];
-            r.Bad = Bad[index];
-            int zi = hasBirthday ? ZodiacIndex(m, d) : -1;
-            r.Zodiac = zi >= 0 ? ZodiacNames[zi] : "未设置";
-            r.Advice = Advice[index] + (zi >= 0 ? " " + ZodiacAdvice[zi] : " 填上生日，签文会更贴近你。");
-            r.LuckyColor = Colors[rand.Next(Colors.Length)];
+            FortuneResult result = new FortuneResult();
+            result.Index = index;
+            result.Level = Levels[index];
+            result.Good = Good[index];
+            result.Bad = Bad[index];
+            int zodiac = hasBirthday ? ZodiacIndex(m, d) : -1;
+            result.Zodiac = zodiac >= 0 ? ZodiacNames[zodiac] : "未设置";
+            result.Advice = Advice[index] + (zodiac >= 0 ? " " + ZodiacAdvice[zodiac] : " 填上生日，签文会更贴近你。");
+            result.LuckyColor = Colors[rand.Next(Colors.Length)];
             // Next(1, 10) has an exclusive upper bound, so the lucky number is 1 to 9.
-            r.LuckyNumber = rand.Next(1, 10);
-            return r;
+            result.LuckyNumber = rand.Next(1, 10);
+            return result;
         }
 
         public static string ZodiacName(int month, int day)
@@ -263,9 +263,9 @@ namespace EldaBex
             sub.Location = new Point(34, 44);
             Content.Controls.Add(sub);
 
-            Label br = UI.Text("生日", 9f, P.Muted, false);
-            br.Location = new Point(34, 82);
-            Content.Controls.Add(br);
+            Label birthLabel = UI.Text("生日", 9f, P.Muted, false);
+            birthLabel.Location = new Point(34, 82);
+            Content.Controls.Add(birthLabel);
 
             birth = new TextBox();
             birth.BorderStyle = BorderStyle.FixedSingle;
@@ -435,11 +435,11 @@ namespace EldaBex
 
         private void UpdateZodiacLabel()
         {
-            string b;
+            string normalized;
             int m, d;
-            if (FortuneLogic.TryParseBirthday(S.Birthday, out b, out m, out d))
+            if (FortuneLogic.TryParseBirthday(S.Birthday, out normalized, out m, out d))
             {
-                zodiacLabel.Text = "星座：" + FortuneLogic.ZodiacName(m, d) + " · 生日：" + b;
+                zodiacLabel.Text = "星座：" + FortuneLogic.ZodiacName(m, d) + " · 生日：" + normalized;
                 zodiacLabel.ForeColor = Palette.Current.Muted;
             }
             else
@@ -451,9 +451,9 @@ namespace EldaBex
 
         private void SaveBirthday()
         {
-            string b;
+            string normalized;
             int m, d;
-            if (!FortuneLogic.TryParseBirthday(birth.Text, out b, out m, out d))
+            if (!FortuneLogic.TryParseBirthday(birth.Text, out normalized, out m, out d))
             {
                 saveHint.Text = "生日格式：11-04 或 1998-11-04";
                 saveHint.ForeColor = Color.FromArgb(200, 100, 90);
@@ -463,14 +463,14 @@ namespace EldaBex
             // affects future draws. Otherwise the card is reset so the next draw uses the new
             // birthday.
             bool needReset = HasToday;
-            S.Birthday = b;
-            birth.Text = b;
+            S.Birthday = normalized;
+            birth.Text = normalized;
             // A failed save is ignored. The in-memory settings still hold the new birthday for
             // this session.
             try { Store.SaveSettings(S); } catch { }
             UpdateZodiacLabel();
             saveHint.Text = needReset ? "已保存：" + FortuneLogic.ZodiacName(m, d) + "，今日已签，明天按新生日计算"
-                                      : "已保存：" + FortuneLogic.ZodiacName(m, d) + " · " + b;
+                                      : "已保存：" + FortuneLogic.ZodiacName(m, d) + " · " + normalized;
             saveHint.ForeColor = Palette.Current.Accent;
             if (!needReset) ResetDraw();
         }

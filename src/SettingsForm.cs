@@ -10,7 +10,7 @@ namespace EldaBex
         public AppSettings Result;
         private AppSettings s;
         private Panel body, footer;
-        private string capturing;
+        private string captureKind;
 
         public SettingsForm(AppSettings current) : base("阅读设置", 760, 600)
         {
@@ -57,7 +57,7 @@ namespace EldaBex
             AddColorPreset(colorFlow, "Word 米色", 0xFBF8F0, 0x333333);
             AddColorPreset(colorFlow, "深色 IDE", 0x1E1E1E, 0xD4D4D4);
             AddColorPreset(colorFlow, "护眼绿", 0xCCE8CF, 0x233326);
-            // Each entry in refreshers re-reads the current s into a control. RefreshSliders runs
+            // Each entry in refreshers re-reads the current s into a control. RefreshAll runs
             // them all after any change made in code, such as presets, Reset or screen picking.
             refreshers.Add(delegate { RefreshColorSwatches(); });
             RefreshColorSwatches();
@@ -138,7 +138,7 @@ namespace EldaBex
                         float sz = Math.Max(10, Math.Min(60, dlg.Font.SizeInPoints));
                         if (s.Compact) { s.CompactFontName = dlg.Font.Name; s.CompactFontSize = Math.Min(40, sz); }
                         else { s.FontName = dlg.Font.Name; s.FontSize = sz; }
-                        RefreshFontLabel(); RefreshSliders();
+                        RefreshFontLabel(); RefreshAll();
                     }
                 }
             };
@@ -156,14 +156,13 @@ namespace EldaBex
             string[] fontNames = { "微软雅黑", "宋体", "等线", "楷体", "仿宋" };
             foreach (string fn in fontNames)
             {
-                string fname = fn;
                 PillButton fb = new PillButton(fn, 30);
                 fb.AutoWidth = false; fb.Width = 86; fb.Subtle = true; fb.DrawBorder = true;
                 fb.Margin = new Padding(0, 0, 8, 0);
                 fb.Click += delegate
                 {
-                    if (s.Compact) s.CompactFontName = fname; else s.FontName = fname;
-                    RefreshFontLabel(); RefreshSliders();
+                    if (s.Compact) s.CompactFontName = fn; else s.FontName = fn;
+                    RefreshFontLabel(); RefreshAll();
                 };
                 fonts.Controls.Add(fb);
             }
@@ -172,8 +171,8 @@ namespace EldaBex
             matchBtn.AutoWidth = false; matchBtn.Width = 160; matchBtn.Subtle = true; matchBtn.DrawBorder = true;
             matchBtn.Click += delegate
             {
-                FontSample r = FontPicker.Pick(this, Owner);
-                if (r == null)
+                FontSample sample = FontPicker.Pick(this, Owner);
+                if (sample == null)
                 {
                     MessageBox.Show(this, "没有读到目标文字。可以先用「选择字体…」手动指定。",
                                     "模仿页面", MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -182,21 +181,21 @@ namespace EldaBex
                 // Font data counts only if both a name and a positive size came back. Colours are
                 // applied independently of that, so an app that exposes only colours still gets
                 // matched.
-                bool hasText = r.Name.Length > 0 && r.Size > 0;
+                bool hasText = sample.Name.Length > 0 && sample.Size > 0;
                 if (hasText)
                 {
-                    if (s.Compact) s.CompactFontName = r.Name; else s.FontName = r.Name;
-                    s.FontBold = r.Bold;
-                    if (s.Compact) s.CompactFontSize = Math.Max(10, Math.Min(40, r.Size));
-                    else s.FontSize = Math.Max(10, Math.Min(60, r.Size));
+                    if (s.Compact) s.CompactFontName = sample.Name; else s.FontName = sample.Name;
+                    s.FontBold = sample.Bold;
+                    if (s.Compact) s.CompactFontSize = Math.Max(10, Math.Min(40, sample.Size));
+                    else s.FontSize = Math.Max(10, Math.Min(60, sample.Size));
                 }
-                bool hasColors = r.Foreground != Color.Empty || r.Background != Color.Empty;
-                if (r.Background != Color.Empty) SetCustomColor(true, r.Background);
-                if (r.Foreground != Color.Empty) SetCustomColor(false, r.Foreground);
+                bool hasColors = sample.Foreground != Color.Empty || sample.Background != Color.Empty;
+                if (sample.Background != Color.Empty) SetCustomColor(true, sample.Background);
+                if (sample.Foreground != Color.Empty) SetCustomColor(false, sample.Foreground);
                 // Copied colours are explicit, so automatic transparent-colour choice is switched
                 // off to keep it from overriding them.
                 if (hasColors) s.AutoTransparentColor = false;
-                RefreshFontLabel(); RefreshSliders(); RefreshColorSwatches();
+                RefreshFontLabel(); RefreshAll(); RefreshColorSwatches();
                 // The extra message covers the partial case where colours were copied but no font
                 // was.
                 if (!hasText && hasColors)
@@ -455,7 +454,7 @@ namespace EldaBex
                 // Applying camouflage colours also sets compact opacity to 100%, because a partly
                 // transparent window would blend with what is behind it and break the match.
                 s.CompactOpacity = 100;
-                RefreshColorSwatches(); RefreshSliders();
+                RefreshColorSwatches(); RefreshAll();
             };
             flow.Controls.Add(b);
         }
@@ -468,7 +467,7 @@ namespace EldaBex
             s.CustomColors = true;
             s.AutoTransparentColor = false;
             s.CompactOpacity = 100;
-            RefreshColorSwatches(); RefreshSliders();
+            RefreshColorSwatches(); RefreshAll();
         }
 
         private Label fontLabel, captureHint;
@@ -523,7 +522,7 @@ namespace EldaBex
                 b.AutoWidth = false; b.Width = 92; b.Subtle = true; b.DrawBorder = true;
                 b.Margin = new Padding(0, 0, 8, 0);
                 // Picking a size also switches on compact mode, since the size only applies there.
-                b.Click += delegate { s.CompactW = w; s.CompactH = h; s.Compact = true; RefreshSliders(); };
+                b.Click += delegate { s.CompactW = w; s.CompactH = h; s.Compact = true; RefreshAll(); };
                 flow.Controls.Add(b);
             }
             PillButton custom = new PillButton("自定义…", 30);
@@ -531,20 +530,20 @@ namespace EldaBex
             custom.Margin = new Padding(0, 0, 8, 0);
             custom.Click += delegate
             {
-                string t = PromptDialog.Ask(this, "小窗尺寸", "输入宽 × 高，例如 420x280", s.CompactW + "x" + s.CompactH);
-                if (t == null) return;
+                string input = PromptDialog.Ask(this, "小窗尺寸", "输入宽 × 高，例如 420x280", s.CompactW + "x" + s.CompactH);
+                if (input == null) return;
                 // Input is normalised, so "420 × 280", "420X280" and "420x280" all split into two
                 // parts. Anything else is ignored silently.
-                string[] p = t.ToLowerInvariant().Replace("×", "x").Replace(" ", "").Split('x');
+                string[] parts = input.ToLowerInvariant().Replace("×", "x").Replace(" ", "").Split('x');
                 int nw, nh;
-                if (p.Length == 2 && int.TryParse(p[0], out nw) && int.TryParse(p[1], out nh))
+                if (parts.Length == 2 && int.TryParse(parts[0], out nw) && int.TryParse(parts[1], out nh))
                 {
                     // Sizes are clamped to 280–1400 by 160–1000. For example, 100x50 becomes
                     // 280x160 and 2000x1200 becomes 1400x1000.
                     s.CompactW = Math.Max(280, Math.Min(1400, nw));
                     s.CompactH = Math.Max(160, Math.Min(1000, nh));
                     s.Compact = true;
-                    RefreshSliders();
+                    RefreshAll();
                 }
             };
             flow.Controls.Add(custom);
@@ -605,7 +604,7 @@ namespace EldaBex
             }
         }
 
-        private void RefreshSliders()
+        private void RefreshAll()
         {
             // Each refresher is isolated so that one throwing does not stop the remaining controls
             // from updating.
@@ -636,7 +635,7 @@ namespace EldaBex
                 s = new AppSettings();
                 s.Version = Math.Max(6, ver);
                 s.Normalize();
-                RefreshSliders();
+                RefreshAll();
                 // Reset only affects the clone; nothing is saved until 完成 is pressed.
                 captureHint.Text = "已恢复默认设置，点击「完成」保存。";
             };
@@ -664,19 +663,19 @@ namespace EldaBex
             body.SetBounds(0, 0, Content.ClientSize.Width, Content.ClientSize.Height - 66);
             foreach (Control c in footer.Controls)
             {
-                PillButton p = c as PillButton;
-                if (p == null) continue;
+                PillButton btn = c as PillButton;
+                if (btn == null) continue;
                 // Buttons are found by caption, so renaming 完成 or 取消 would leave them at their
                 // initial positions.
-                if (p.Text == "完成") p.Left = footer.Width - 102;
-                else if (p.Text == "取消") p.Left = footer.Width - 190;
+                if (btn.Text == "完成") btn.Left = footer.Width - 102;
+                else if (btn.Text == "取消") btn.Left = footer.Width - 190;
             }
         }
 
         // ------------------------------------------------------------------ 快捷键捕获
         private void StartCapture(string kind, PillButton b)
         {
-            capturing = kind;
+            captureKind = kind;
             captureButton = b;
             b.Checked = true; b.Invalidate();
             captureHint.Text = "请按下新的组合键…（Esc 取消）";
@@ -691,7 +690,7 @@ namespace EldaBex
 
         private void SettingsKeyDown(object sender, KeyEventArgs e)
         {
-            if (capturing == null) return;
+            if (captureKind == null) return;
             // While capturing, every key is swallowed so it does not also act on the dialog's
             // controls.
             e.SuppressKeyPress = true;
@@ -704,16 +703,16 @@ namespace EldaBex
             int mods = 0;
             // Modifier bits are Alt = 1, Ctrl = 2 and Shift = 4, the same values as the Win32
             // hotkey modifier flags.
-            if (e.Control) mods |= 2;
-            if (e.Alt) mods |= 1;
-            if (e.Shift) mods |= 4;
+            if (e.Control) mods |= Win.MOD_CONTROL;
+            if (e.Alt) mods |= Win.MOD_ALT;
+            if (e.Shift) mods |= Win.MOD_SHIFT;
             // A bare key is rejected and capture stays active, so the user can try again
             // immediately.
             if (mods == 0) { captureHint.Text = "快捷键必须包含 Ctrl / Alt / Shift 中的至少一个。"; return; }
             string desc = Hotkeys.Describe(mods, e.KeyCode);
             // Any kind other than "boss" or "disguise" is treated as the exit hotkey.
-            if (capturing == "boss") s.BossHotkey = desc;
-            else if (capturing == "disguise") s.DisguiseHotkey = desc;
+            if (captureKind == "boss") s.BossHotkey = desc;
+            else if (captureKind == "disguise") s.DisguiseHotkey = desc;
             else s.ExitHotkey = desc;
             EndCapture(true);
         }
@@ -723,7 +722,7 @@ namespace EldaBex
             // All three buttons are re-labelled from s, which also restores the previous text
             // after Esc.
             if (captureButton != null) { captureButton.Checked = false; captureButton.Invalidate(); }
-            capturing = null;
+            captureKind = null;
             SuppressEscape = false;
             captureHint.ForeColor = P.Muted;
             captureHint.Text = ok ? "已设置，点击「完成」保存。" : "点击按钮后按下新的组合键，Esc 取消。";

@@ -58,8 +58,8 @@ namespace EldaBex
             base.OnPaint(e);
             using (var p = new Pen(Palette.Current.Border))
                 e.Graphics.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
-            using (var a = new SolidBrush(Palette.Current.Accent))
-                e.Graphics.FillRectangle(a, 200, 160, 60, 2);
+            using (var accent = new SolidBrush(Palette.Current.Accent))
+                e.Graphics.FillRectangle(accent, 200, 160, 60, 2);
         }
 
         protected override void Dispose(bool disposing)

@@ -55,20 +55,20 @@ namespace EldaBex
             card.SetBounds(x, 16, 240, 124);
             Content.Controls.Add(card);
 
-            Label t = UI.Text(title, 9f, P.Muted, false);
-            t.BackColor = P.Panel;
-            t.Location = new Point(16, 12);
-            card.Controls.Add(t);
+            Label titleLabel = UI.Text(title, 9f, P.Muted, false);
+            titleLabel.BackColor = P.Panel;
+            titleLabel.Location = new Point(16, 12);
+            card.Controls.Add(titleLabel);
 
-            Label v = UI.Text(value, 17f, P.Fg, true);
-            v.BackColor = P.Panel;
-            v.Location = new Point(14, 34);
-            card.Controls.Add(v);
+            Label valueLabel = UI.Text(value, 17f, P.Fg, true);
+            valueLabel.BackColor = P.Panel;
+            valueLabel.Location = new Point(14, 34);
+            card.Controls.Add(valueLabel);
 
-            Label g = UI.Text(goal + " · 完成 " + pct + "%" + (pct >= 100 ? " ✓" : ""), 8.5f, pct >= 100 ? P.Accent : P.Muted, false);
-            g.BackColor = P.Panel;
-            g.Location = new Point(16, 76);
-            card.Controls.Add(g);
+            Label goalLabel = UI.Text(goal + " · 完成 " + pct + "%" + (pct >= 100 ? " ✓" : ""), 8.5f, pct >= 100 ? P.Accent : P.Muted, false);
+            goalLabel.BackColor = P.Panel;
+            goalLabel.Location = new Point(16, 76);
+            card.Controls.Add(goalLabel);
 
             ProgressLine bar = new ProgressLine();
             bar.BackColor = P.Panel;
@@ -99,8 +99,8 @@ namespace EldaBex
             using (Pen goal = new Pen(P.Border) { DashStyle = System.Drawing.Drawing2D.DashStyle.Dash })
             using (StringFormat sf = new StringFormat { Alignment = StringAlignment.Center })
             {
-                int gy = bottom - (bottom - top) * goalMinutes / max;
-                gr.DrawLine(goal, 0, gy, c.Width, gy);
+                int goalY = bottom - (bottom - top) * goalMinutes / max;
+                gr.DrawLine(goal, 0, goalY, c.Width, goalY);
                 for (int i = 0; i < 7; i++)
                 {
                     DateTime day = DateTime.Today.AddDays(i - 6);
