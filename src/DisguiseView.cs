@@ -36,7 +36,7 @@ namespace EldaBex
         public event EventHandler ExitRequested;
 
         Panel ribbon, menuRow, toolRow, formulaBar, bottom;
-        Label nameBox, formulaBox, statusLabel, sheetActive, sheet2;
+        Label nameBox, formulaBox, statusLabel, sheetActive, sheetDetail;
         DataGridView grid;
         Random rnd;
         readonly Font rowFont;
@@ -258,14 +258,14 @@ namespace EldaBex
             {
                 if (e.RowIndex >= 0) UpdateFormula();
             };
-            ContextMenuStrip ggMenu = new ContextMenuStrip();
-            ggMenu.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point);
+            ContextMenuStrip gridMenu = new ContextMenuStrip();
+            gridMenu.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point);
             // Convert.ToString yields an empty string for a null value, so an empty cell copies
             // empty text.
-            ggMenu.Items.Add(new ToolStripMenuItem("复制", null, delegate { if (grid.CurrentCell != null) Clipboard.SetText(Convert.ToString(grid.CurrentCell.Value)); }));
-            ggMenu.Items.Add(new ToolStripSeparator());
-            ggMenu.Items.Add(new ToolStripMenuItem("退出伪装模式（Alt+Z）", null, delegate { if (ExitRequested != null) ExitRequested(this, EventArgs.Empty); }));
-            grid.ContextMenuStrip = ggMenu;
+            gridMenu.Items.Add(new ToolStripMenuItem("复制", null, delegate { if (grid.CurrentCell != null) Clipboard.SetText(Convert.ToString(grid.CurrentCell.Value)); }));
+            gridMenu.Items.Add(new ToolStripSeparator());
+            gridMenu.Items.Add(new ToolStripMenuItem("退出伪装模式（Alt+Z）", null, delegate { if (ExitRequested != null) ExitRequested(this, EventArgs.Empty); }));
+            grid.ContextMenuStrip = gridMenu;
             Controls.Add(grid);
         }
 
@@ -284,11 +284,11 @@ namespace EldaBex
             // The width of 36 assumes the bold two-character tab label; it is not measured.
             Panel under = new Panel(); under.BackColor = Green; under.SetBounds(18, 25, 36, 2);
             bottom.Controls.Add(under);
-            sheet2 = new Label(); sheet2.AutoSize = true; sheet2.Text = "明细";
-            sheet2.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point);
-            sheet2.ForeColor = Color.FromArgb(110,110,110);
-            sheet2.Location = new Point(74, 6);
-            bottom.Controls.Add(sheet2);
+            sheetDetail = new Label(); sheetDetail.AutoSize = true; sheetDetail.Text = "明细";
+            sheetDetail.Font = new Font("微软雅黑", 9f, FontStyle.Regular, GraphicsUnit.Point);
+            sheetDetail.ForeColor = Color.FromArgb(110,110,110);
+            sheetDetail.Location = new Point(74, 6);
+            bottom.Controls.Add(sheetDetail);
             // status line on the right
             statusLabel = new Label();
             statusLabel.AutoSize = false;

@@ -53,7 +53,7 @@ namespace EldaBex
                 DateTime deadline = DateTime.Now.AddSeconds(25);
                 // If the left button is already down on entry, such as from the click that opened
                 // the picker, that press is ignored until it is released.
-                bool waitRelease = (Native.GetAsyncKeyState(0x01) & 0x8000) == 0;
+                bool released = (Native.GetAsyncKeyState(0x01) & 0x8000) == 0;
                 while (DateTime.Now < deadline)
                 {
                     Application.DoEvents();
@@ -61,8 +61,8 @@ namespace EldaBex
                     // bit 0x8000 means the key is down now.
                     if ((Native.GetAsyncKeyState(0x1B) & 0x8000) != 0) break;
                     bool down = (Native.GetAsyncKeyState(0x01) & 0x8000) != 0;
-                    if (!down) { waitRelease = true; }
-                    else if (waitRelease)
+                    if (!down) { released = true; }
+                    else if (released)
                     {
                         Point p = Cursor.Position;
                         if (!hint.Bounds.Contains(p)) result = Sample(p);
@@ -162,14 +162,14 @@ namespace EldaBex
             try
             {
                 DateTime deadline = DateTime.Now.AddSeconds(25);
-                bool waitRelease = (Native.GetAsyncKeyState(0x01) & 0x8000) == 0;
+                bool released = (Native.GetAsyncKeyState(0x01) & 0x8000) == 0;
                 while (DateTime.Now < deadline)
                 {
                     Application.DoEvents();
                     if ((Native.GetAsyncKeyState(0x1B) & 0x8000) != 0) break;
                     bool down = (Native.GetAsyncKeyState(0x01) & 0x8000) != 0;
-                    if (!down) { waitRelease = true; }
-                    else if (waitRelease)
+                    if (!down) { released = true; }
+                    else if (released)
                     {
                         Point p = Cursor.Position;
                         if (!hint.Bounds.Contains(p)) result = ReadSample(p);
@@ -254,19 +254,19 @@ namespace EldaBex
                 if (pid == 0) return null;
                 string pname = System.Diagnostics.Process.GetProcessById((int)pid)
                     .ProcessName.ToLowerInvariant();
-                string[] clsids;
-                if (pname.Contains("excel")) clsids = new string[] { "Excel.Application" };
-                else if (pname.Contains("winword")) clsids = new string[] { "Word.Application" };
+                string[] progIds;
+                if (pname.Contains("excel")) progIds = new string[] { "Excel.Application" };
+                else if (pname.Contains("winword")) progIds = new string[] { "Word.Application" };
                 else if (pname == "et" || pname.Contains("wps") || pname.Contains("ket"))
-                    clsids = new string[] { "KET.Application", "ET.Application",
+                    progIds = new string[] { "KET.Application", "ET.Application",
                                              "KWPS.Application", "WPS.Application",
                                              "Excel.Application", "Word.Application" };
                 else return null;
 
-                foreach (string clsid in clsids)
+                foreach (string progId in progIds)
                 {
                     object app;
-                    try { app = Marshal.GetActiveObject(clsid); }
+                    try { app = Marshal.GetActiveObject(progId); }
                     catch { continue; }
                     try
                     {
@@ -379,8 +379,8 @@ namespace EldaBex
                         g.CopyFromScreen(area.Left, area.Top, 0, 0, area.Size);
                     }
                     var counts = new System.Collections.Generic.Dictionary<int, int>();
-                    Color bgc = Color.White;
-                    int bgn = -1;
+                    Color bgColor = Color.White;
+                    int bgCount = -1;
                     for (int y = 0; y < bmp.Height; y += 2)
                     {
                         for (int x = 0; x < bmp.Width; x += 2)
@@ -393,26 +393,26 @@ namespace EldaBex
                             int n;
                             if (counts.TryGetValue(key, out n)) counts[key] = n + 1;
                             else counts[key] = 1;
-                            if (counts[key] > bgn) { bgn = counts[key]; bgc = c; }
+                            if (counts[key] > bgCount) { bgCount = counts[key]; bgColor = c; }
                         }
                     }
-                    Color fgc = Color.Empty;
-                    int best = 0;
+                    Color fgColor = Color.Empty;
+                    int bestDist = 0;
                     for (int y = 0; y < bmp.Height; y += 2)
                     {
                         for (int x = 0; x < bmp.Width; x += 2)
                         {
                             Color c = bmp.GetPixel(x, y);
-                            int d = Math.Abs(c.R - bgc.R) + Math.Abs(c.G - bgc.G) + Math.Abs(c.B - bgc.B);
-                            if (d > best) { best = d; fgc = c; }
+                            int d = Math.Abs(c.R - bgColor.R) + Math.Abs(c.G - bgColor.G) + Math.Abs(c.B - bgColor.B);
+                            if (d > bestDist) { bestDist = d; fgColor = c; }
                         }
                     }
-                    var s = new FontSample();
-                    s.Background = bgc;
+                    var sample = new FontSample();
+                    sample.Background = bgColor;
                     // A distance of 40 or less summed over R, G and B is treated as a flat area
                     // with no text, so the foreground is left empty.
-                    if (best > 40) s.Foreground = fgc;
-                    return s;
+                    if (bestDist > 40) sample.Foreground = fgColor;
+                    return sample;
                 }
             }
             catch { return null; }
@@ -436,7 +436,7 @@ namespace EldaBex
                     if (hFont == IntPtr.Zero) hFont = Native.GetCurrentObject(dc, Native.OBJ_FONT);
                     if (hFont == IntPtr.Zero) return null;
                     var lf = new Native.LOGFONT();
-                    int r = Native.GetObject(hFont, System.Runtime.InteropServices.Marshal.SizeOf(typeof(Native.LOGFONT)), ref lf);
+                    int r = Native.GetObject(hFont, Marshal.SizeOf(typeof(Native.LOGFONT)), ref lf);
                     if (r <= 0) return null;
                     string name = lf.lfFaceName == null ? "" : lf.lfFaceName.Trim();
                     if (name.Length == 0) return null;

@@ -141,9 +141,9 @@ namespace EldaBex
                 string resName = null;
                 // Matched by suffix because the manifest name carries the assembly's namespace
                 // prefix.
-                foreach (string n in asm.GetManifestResourceNames())
-                    if (n.EndsWith("kaoyan_words.txt", StringComparison.OrdinalIgnoreCase))
-                    { resName = n; break; }
+                foreach (string name in asm.GetManifestResourceNames())
+                    if (name.EndsWith("kaoyan_words.txt", StringComparison.OrdinalIgnoreCase))
+                    { resName = name; break; }
                 if (resName == null) return null;
                 using (Stream stream = asm.GetManifestResourceStream(resName))
                 using (StreamReader reader = new StreamReader(stream, Encoding.UTF8, true))
@@ -260,9 +260,9 @@ namespace EldaBex
                 {
                     if (!string.IsNullOrEmpty(Paths.MirrorDir))
                     {
-                        string m = Path.Combine(Paths.MirrorDir, "wordbanks");
-                        Directory.CreateDirectory(m);
-                        File.Copy(dest, Path.Combine(m, baseName + ".txt"), true);
+                        string mirrorBankDir = Path.Combine(Paths.MirrorDir, "wordbanks");
+                        Directory.CreateDirectory(mirrorBankDir);
+                        File.Copy(dest, Path.Combine(mirrorBankDir, baseName + ".txt"), true);
                     }
                 }
                 catch { }

@@ -16,7 +16,7 @@ public class StudyForm : ThemedDialog {
     internal MainForm Main;
     internal static bool PreviewMode;
     ComboBox combo;
-    Label progress, word, phonetic, meaning, example, status, today, title, desc, future2;
+    Label progress, word, phonetic, meaning, example, status, today, title, desc, footerNote;
     PillButton show, know, unknown, import, reset, order, topBack, floating;
     Panel card;
     Label[] tabs;
@@ -34,8 +34,8 @@ public class StudyForm : ThemedDialog {
         FormClosed += delegate {
             Palette.Current = oldPalette;
             // Main takes precedence; Owner is the fallback when Main was never set.
-            var mm = Main ?? Owner as MainForm;
-            if (mm != null) mm.ApplySettings();
+            var mainForm = Main ?? Owner as MainForm;
+            if (mainForm != null) mainForm.ApplySettings();
         };
         data = Store.LoadStudy();
         banks = StudyBank.LoadAll();
@@ -44,10 +44,10 @@ public class StudyForm : ThemedDialog {
         titleMain.Font = new Font("微软雅黑", 18f, FontStyle.Bold);
         titleMain.SetBounds(24, 10, 120, 34);
         Content.Controls.Add(titleMain);
-        string[] tabs = { "背单词", "听力", "阅读", "语法", "错词复习" };
-        this.tabs = new Label[tabs.Length];
-        for (int i = 0; i < tabs.Length; i++) {
-            string tab = tabs[i];
+        string[] tabNames = { "背单词", "听力", "阅读", "语法", "错词复习" };
+        this.tabs = new Label[tabNames.Length];
+        for (int i = 0; i < tabNames.Length; i++) {
+            string tab = tabNames[i];
             var l = UI.Text(tab, 9.5f, i == 0 ? p.Accent : p.Muted, i == 0);
             l.AutoSize = false;
             l.TextAlign = ContentAlignment.MiddleCenter;
@@ -73,7 +73,7 @@ public class StudyForm : ThemedDialog {
         Content.Controls.Add(desc);
 
         combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, FlatStyle = FlatStyle.Flat };
-        combo.BackColor = p.Panel; combo.ForeColor = p.Fg; combo.Font = new System.Drawing.Font("微软雅黑", 9.5f);
+        combo.BackColor = p.Panel; combo.ForeColor = p.Fg; combo.Font = new Font("微软雅黑", 9.5f);
         combo.SelectedIndexChanged += delegate { if (!loadingCombo) SelectBank(combo.SelectedIndex); };
         Content.Controls.Add(combo);
         import = new PillButton("导入词库…", 30); import.Subtle = true; import.DrawBorder = true; import.AutoWidth = false;
@@ -102,9 +102,9 @@ public class StudyForm : ThemedDialog {
 
         today = UI.Text("", 9f, p.Muted); today.AutoSize = false; today.AutoEllipsis = true;
         Content.Controls.Add(today);
-        future2 = UI.Text("下一阶段：听力、阅读、语法、错词复习，会作为独立板块加入。", 8.5f,
-            Color.FromArgb(120, p.Muted)); future2.AutoSize = false; future2.AutoEllipsis = true;
-        Content.Controls.Add(future2);
+        footerNote = UI.Text("下一阶段：听力、阅读、语法、错词复习，会作为独立板块加入。", 8.5f,
+            Color.FromArgb(120, p.Muted)); footerNote.AutoSize = false; footerNote.AutoEllipsis = true;
+        Content.Controls.Add(footerNote);
         LoadBanks();
         Content.Resize += delegate { LayoutStudy(); };
         LayoutStudy();
@@ -156,11 +156,11 @@ public class StudyForm : ThemedDialog {
         unknown.SetBounds(actionX + 142, actionY, 100, 34);
         know.SetBounds(actionX + 254, actionY, 100, 34);
         today.SetBounds(24, actionY + 46, w - 48, 22);
-        future2.SetBounds(24, actionY + 70, w - 48, 20);
+        footerNote.SetBounds(24, actionY + 70, w - 48, 20);
         // The footer line is hidden when it would fall below the content area.
-        future2.Visible = actionY + 90 <= h;
+        footerNote.Visible = actionY + 90 <= h;
     }
-    protected override void OnResize(System.EventArgs e) { base.OnResize(e); LayoutStudy(); }
+    protected override void OnResize(EventArgs e) { base.OnResize(e); LayoutStudy(); }
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData) {
         // Keys are not intercepted while the combo box has focus, so it keeps its own keyboard
@@ -187,29 +187,29 @@ public class StudyForm : ThemedDialog {
         return base.ProcessCmdKey(ref msg, keyData);
     }
 
-    protected override void OnHandleCreated(System.EventArgs e) {
+    protected override void OnHandleCreated(EventArgs e) {
         base.OnHandleCreated(e);
         try {
             // Index -20 is the extended window style. Setting 128 (tool window) and clearing
             // 0x00040000 (app window) keeps this dialog off the taskbar.
-            int ex = Native.GetWindowLong(Handle, -20);
-            ex |= 128; ex &= ~0x00040000;
-            Native.SetWindowLong(Handle, -20, ex);
+            int ex = Native.GetWindowLong(Handle, Native.GWL_EXSTYLE);
+            ex |= Native.WS_EX_TOOLWINDOW; ex &= ~Native.WS_EX_APPWINDOW;
+            Native.SetWindowLong(Handle, Native.GWL_EXSTYLE, ex);
             // The flags keep size, position and z-order and skip activation; 0x0020 (frame
             // changed) makes Windows apply the changed extended style now.
-            Native.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0004 | 0x0010 | 0x0020);
+            Native.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_FRAMECHANGED);
             // Affinity 0x11 excludes the window from screen capture. PreviewMode skips it so that
             // preview captures still show the window. Errors from any of these native calls are
             // swallowed, so the window opens either way.
             if (!PreviewMode && Store.LoadSettings().CaptureProtect)
-                Native.SetWindowDisplayAffinity(Handle, 0x11);
+                Native.SetWindowDisplayAffinity(Handle, Native.WDA_EXCLUDEFROMCAPTURE);
         } catch { }
     }
 
     void OpenOverlay() {
-        var mm = Main ?? Owner as MainForm;
-        if (mm == null) return;
-        mm.ShowStudyOverlay();
+        var mainForm = Main ?? Owner as MainForm;
+        if (mainForm == null) return;
+        mainForm.ShowStudyOverlay();
         Close();
     }
 

@@ -17,7 +17,7 @@ namespace EldaBex {
             FormClosed+=delegate { try { if(answerTimer!=null) answerTimer.Stop(); if(blendTimer!=null) blendTimer.Stop(); } catch {} };
             MouseWheel+=FontWheel;
             LoadBank();
-            Shown+=delegate { PlaceNearOwner(); ApplyBlend(); if(main!=null && main.S.CaptureProtect) { try { Native.SetWindowDisplayAffinity(Handle,0x00000011); } catch {} } Activate();};
+            Shown+=delegate { PlaceNearOwner(); ApplyBlend(); if(main!=null && main.S.CaptureProtect) { try { Native.SetWindowDisplayAffinity(Handle,Native.WDA_EXCLUDEFROMCAPTURE); } catch {} } Activate();};
             // On each activation, the form re-reads banks so changes made in the full study panel
             // show up here.
             Move+=delegate { ArmBlend(); }; Resize+=delegate { ArmBlend(); }; Activated+=delegate { RefreshFromStore(); };
@@ -25,12 +25,11 @@ namespace EldaBex {
             // Ctrl+- change the font by 10%.
             KeyDown+=delegate(object s,KeyEventArgs e){ if(e.KeyCode==Keys.Escape || (e.Alt && e.KeyCode==Keys.S)) { Hide(); e.Handled=true; } else if(e.KeyCode==Keys.Space) { Reveal(); e.Handled=true; } else if(e.KeyCode==Keys.D1 || e.KeyCode==Keys.NumPad1) { Answer(false); e.Handled=true; } else if(e.KeyCode==Keys.D2 || e.KeyCode==Keys.NumPad2) { Answer(true); e.Handled=true; } else if(e.Control && e.KeyCode==Keys.Oemplus) { AdjustFont(10); e.Handled=true; } else if(e.Control && e.KeyCode==Keys.OemMinus) { AdjustFont(-10); e.Handled=true; } };
         }
-        private const int GWL_EXSTYLE=-20; private const int WS_EX_TOOLWINDOW=0x80, WS_EX_APPWINDOW=0x40000;
         /// <summary>
         /// The tool-window bit with the app-window bit cleared keeps the form off the taskbar. The
         /// SetWindowPos call re-applies the frame without moving, sizing or activating the window.
         /// </summary>
-        protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); try { int ex=Native.GetWindowLong(Handle,GWL_EXSTYLE); ex|=WS_EX_TOOLWINDOW; ex&=~WS_EX_APPWINDOW; Native.SetWindowLong(Handle,GWL_EXSTYLE,ex); Native.SetWindowPos(Handle,IntPtr.Zero,0,0,0,0,0x0002|0x0001|0x0004|0x0010|0x0020); } catch {} }
+        protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); try { int ex=Native.GetWindowLong(Handle,Native.GWL_EXSTYLE); ex|=Native.WS_EX_TOOLWINDOW; ex&=~Native.WS_EX_APPWINDOW; Native.SetWindowLong(Handle,Native.GWL_EXSTYLE,ex); Native.SetWindowPos(Handle,IntPtr.Zero,0,0,0,0,Native.SWP_NOMOVE|Native.SWP_NOSIZE|Native.SWP_NOZORDER|Native.SWP_NOACTIVATE|Native.SWP_FRAMECHANGED); } catch {} }
         private void BuildUI() {
             status=MakeLabel(10,7,140,18,8.5F,false);
             progress=MakeLabel(300,7,145,18,8.5F,false); progress.TextAlign=ContentAlignment.MiddleRight;
@@ -46,14 +45,14 @@ namespace EldaBex {
             AttachDrag(word); AttachDrag(phonetic); AttachDrag(meaning); AttachDrag(example); AttachDrag(status); AttachDrag(progress);
             MouseDown+=DragWindow;
             drag=MakeLabel(440,4,28,24,11F,true); drag.Text="≡"; drag.TextAlign=ContentAlignment.MiddleCenter; drag.BackColor=Color.Transparent; drag.Cursor=Cursors.SizeAll;
-            drag.MouseDown+=delegate { Native.ReleaseCapture(); Native.SendMessage(Handle,0xA1,(IntPtr)2,IntPtr.Zero); };
+            drag.MouseDown+=delegate { Native.ReleaseCapture(); Native.SendMessage(Handle,Win.WM_NCLBUTTONDOWN,(IntPtr)Win.HTCAPTION,IntPtr.Zero); };
             drag.MouseUp+=delegate { ArmBlend(); };
             ContextMenuStrip menu=new ContextMenuStrip(); menu.Items.Add(Item("显示释义",delegate { Reveal(); })); menu.Items.Add(Item("不认识",delegate { Answer(false); })); menu.Items.Add(Item("认识",delegate { Answer(true); })); menu.Items.Add(new ToolStripSeparator()); menu.Items.Add(Item(data.RandomOrder?"背诵顺序：乱序":"背诵顺序：顺序",delegate { data.RandomOrder=!data.RandomOrder; Store.SaveStudy(data); LoadBank(); })); menu.Items.Add(Item("完整学习面板…",delegate { owner.ShowFullStudy(); })); menu.Items.Add(Item("字体放大（Ctrl+滚轮）",delegate { AdjustFont(10); })); menu.Items.Add(Item("字体缩小（Ctrl+滚轮）",delegate { AdjustFont(-10); })); menu.Items.Add(Item("字体：微软雅黑",delegate { SetFontName("微软雅黑"); })); menu.Items.Add(Item("字体：宋体",delegate { SetFontName("宋体"); })); menu.Items.Add(Item("字体：楷体",delegate { SetFontName("楷体"); })); menu.Items.Add(Item("隐藏",delegate { Hide(); })); menu.Items.Add(Item("关闭小窗",delegate { Close(); })); ContextMenuStrip=menu; word.ContextMenuStrip=menu; meaning.ContextMenuStrip=menu; phonetic.ContextMenuStrip=menu;
         }
         private Label MakeLabel(int x,int y,int w,int h,float size,bool bold) { Label l=new Label(); l.AutoSize=false; l.SetBounds(x,y,w,h); l.BackColor=Color.Transparent; l.ForeColor=textColor; l.Font=new Font("微软雅黑",size,bold?FontStyle.Bold:FontStyle.Regular); l.TextAlign=ContentAlignment.MiddleLeft; l.MouseWheel+=FontWheel; Controls.Add(l); return l; }
         private Label ActionLabel(string text,int x,int y,int w) { Label l=MakeLabel(x,y,w,22,9.5F,false); l.Text=text; l.Cursor=Cursors.Hand; return l; }
         private void AttachDrag(Control c) { if(c==null) return; c.Cursor=Cursors.SizeAll; c.MouseDown+=DragWindow; }
-        private void DragWindow(object sender,MouseEventArgs e) { if(e.Button!=MouseButtons.Left) return; Native.ReleaseCapture(); Native.SendMessage(Handle,0xA1,(IntPtr)2,IntPtr.Zero); }
+        private void DragWindow(object sender,MouseEventArgs e) { if(e.Button!=MouseButtons.Left) return; Native.ReleaseCapture(); Native.SendMessage(Handle,Win.WM_NCLBUTTONDOWN,(IntPtr)Win.HTCAPTION,IntPtr.Zero); }
         private static ToolStripMenuItem Item(string text,EventHandler click) { ToolStripMenuItem i=new ToolStripMenuItem(text); i.Click+=click; return i; }
         /// <summary>
         /// This is a Fisher-Yates shuffle, where each j is drawn from 0..i. A new Random per call
@@ -78,7 +77,7 @@ namespace EldaBex {
                 if(data.RandomOrder) Shuffle(queue);
                 // When the stored bank name matched nothing and the first bank was used, that
                 // choice is saved.
-                if(bank!=null && !string.Equals(data.CurrentBank,bank.Name,StringComparison.OrdinalIgnoreCase)) { data.CurrentBank=bank.Name; Store.SaveStudy(data); }
+                if(!string.Equals(data.CurrentBank,bank.Name,StringComparison.OrdinalIgnoreCase)) { data.CurrentBank=bank.Name; Store.SaveStudy(data); }
             }
             qi=0; ShowWord();
         }
@@ -137,7 +136,7 @@ namespace EldaBex {
         private void ShowMenu() {
             ContextMenuStrip menu=new ContextMenuStrip();
             ToolStripMenuItem switchItem=new ToolStripMenuItem("换词库");
-            foreach(StudyBank b in banks) { StudyBank bb=b; ToolStripMenuItem it=new ToolStripMenuItem((string.Equals(bb.Name,bank==null?"":bank.Name,StringComparison.OrdinalIgnoreCase)?"● ":"   ")+bb.Name+" ("+bb.Words.Count+")"); it.Click+=delegate { SelectBank(bb.Name); }; switchItem.DropDownItems.Add(it); }
+            foreach(StudyBank b in banks) { ToolStripMenuItem it=new ToolStripMenuItem((string.Equals(b.Name,bank==null?"":bank.Name,StringComparison.OrdinalIgnoreCase)?"● ":"   ")+b.Name+" ("+b.Words.Count+")"); it.Click+=delegate { SelectBank(b.Name); }; switchItem.DropDownItems.Add(it); }
             menu.Items.Add(switchItem);
             menu.Items.Add(Item(data.RandomOrder?"背诵顺序：乱序":"背诵顺序：顺序",delegate { data.RandomOrder=!data.RandomOrder; Store.SaveStudy(data); LoadBank(); }));
             menu.Items.Add(Item("完整学习面板 / 导入词库…",delegate { Hide(); owner.ShowFullStudy(); }));
