@@ -156,9 +156,9 @@ namespace EldaBex
             if (S.CapsLockPage)
             {
                 bool ok = false;
-                // 0x4000 is MOD_NOREPEAT, so holding CapsLock does not flood page turns; 0x14 is
-                // the CapsLock virtual-key code, and it has no modifier, so registering it takes
-                // the key from every other program while it is held.
+                // 0x4000 is MOD_NOREPEAT, so holding CapsLock does not flood page turns; CapsLock
+                // has no modifier, so registering it takes the key from every other program while
+                // it is held.
                 try { ok = Native.RegisterHotKey(Handle, HK_CAPS, 0x4000, (int)Keys.CapsLock); } catch { }
                 if (!ok) ShowToast("CapsLock 翻页键注册失败（可能已被占用）");
             }

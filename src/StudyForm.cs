@@ -190,15 +190,15 @@ public class StudyForm : ThemedDialog {
     protected override void OnHandleCreated(EventArgs e) {
         base.OnHandleCreated(e);
         try {
-            // Index -20 is the extended window style. Setting 128 (tool window) and clearing
-            // 0x00040000 (app window) keeps this dialog off the taskbar.
+            // Setting the tool-window style and clearing the app-window style keeps this dialog
+            // off the taskbar.
             int ex = Native.GetWindowLong(Handle, Native.GWL_EXSTYLE);
             ex |= Native.WS_EX_TOOLWINDOW; ex &= ~Native.WS_EX_APPWINDOW;
             Native.SetWindowLong(Handle, Native.GWL_EXSTYLE, ex);
-            // The flags keep size, position and z-order and skip activation; 0x0020 (frame
-            // changed) makes Windows apply the changed extended style now.
+            // The flags keep size, position and z-order and skip activation; frame-changed makes
+            // Windows apply the changed extended style now.
             Native.SetWindowPos(Handle, IntPtr.Zero, 0, 0, 0, 0, Native.SWP_NOSIZE | Native.SWP_NOMOVE | Native.SWP_NOZORDER | Native.SWP_NOACTIVATE | Native.SWP_FRAMECHANGED);
-            // Affinity 0x11 excludes the window from screen capture. PreviewMode skips it so that
+            // This affinity excludes the window from screen capture. PreviewMode skips it so that
             // preview captures still show the window. Errors from any of these native calls are
             // swallowed, so the window opens either way.
             if (!PreviewMode && Store.LoadSettings().CaptureProtect)
